@@ -1,0 +1,19 @@
+namespace QuameTec.Domain.Enums
+{
+    /// <summary>
+    /// Values are implicit, 0 upward; Dashboard is the default, and reordering renumbers later
+    /// members.
+    /// </summary>
+    public enum AppSection
+    {
+        Dashboard,
+        Subjects,
+        Downloads,
+        Reports,
+        Profile,
+        Help,
+        Relearn,
+        Bookmarks,
+        SubscriptionPlans
+    }
+}
