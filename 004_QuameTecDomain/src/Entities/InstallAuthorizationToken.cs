@@ -21,3 +21,13 @@ public sealed class InstallAuthorizationToken
     public PackageValidityGroup[] PackageValidity { get; set; }
     public string Signature { get; set; }
 }
+
+/// <summary>
+/// Validity window of a group of packages in an install token of schema 2 or later.
+/// </summary>
+public sealed class PackageValidityGroup
+{
+    public string[] PackageIds { get; set; }
+    public DateTime StartsAtUtc { get; set; }
+    public DateTime EndsAtUtc { get; set; }
+}

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace QuameTec.Domain.Entities;
 
@@ -36,4 +37,22 @@ public sealed class OfflineManifestEntry
     public long SizeBytes { get; set; }
     public string Sha256 { get; set; }
     public int DurationSeconds { get; set; }
+}
+
+/// <summary>
+/// manifest.json of an offline content package; keys are the member names as written.
+/// </summary>
+[DataContract]
+public sealed class OfflineManifest
+{
+    [DataMember] public string PackageId { get; set; }
+    [DataMember] public string Title { get; set; }
+    [DataMember] public int FormatVersion { get; set; }
+    [DataMember] public string Board { get; set; }
+    [DataMember] public string Medium { get; set; }
+    [DataMember] public string Standard { get; set; }
+    [DataMember] public string Subject { get; set; }
+    [DataMember] public string Chapter { get; set; }
+    [DataMember] public DateTime PackagedAtUtc { get; set; }
+    [DataMember] public OfflineManifestEntry[] Files { get; set; }
 }

@@ -14,6 +14,7 @@ namespace QuameTec.Domain.Enums
         Help,
         Relearn,
         Bookmarks,
-        SubscriptionPlans
+        SubscriptionPlans,
+        Login
     }
 }

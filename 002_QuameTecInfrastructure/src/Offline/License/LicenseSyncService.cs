@@ -204,7 +204,7 @@ namespace QuameTec.Infrastructure.Offline.License
             // Use the last successful server-side sync time when one exists; otherwise
             // fall back to the local enrollment time - a device that has never reached
             // the sync server still gets the full grace window to do so.
-            DateTime syncReference;
+            DateTime syncReference = default(DateTime);
             bool hasEverSynced = !string.IsNullOrWhiteSpace(state.LastSuccessfulSyncServerTimeUtc)
                 && DateTime.TryParse(
                        state.LastSuccessfulSyncServerTimeUtc,

@@ -87,7 +87,7 @@ namespace QuameTec.Infrastructure.Offline.Providers
 
         public ContentSourceMode Mode
         {
-            get { return ContentSourceMode.LanPaired; }
+            get { return ContentSourceMode.PairedLan; }
         }
 
         public Task<ContentProviderAvailabilityDto> CheckAvailabilityAsync()

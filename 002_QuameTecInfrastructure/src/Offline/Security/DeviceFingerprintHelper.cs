@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Net.NetworkInformation;
 using System.Security.Cryptography;
-using QuameTec.Application.Common;
 
 namespace QuameTec.Infrastructure.Offline.Security
 {

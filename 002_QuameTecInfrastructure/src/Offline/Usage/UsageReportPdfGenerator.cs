@@ -98,15 +98,15 @@ namespace QuameTec.Infrastructure.Offline.Usage
             var doc = new PdfDocument();
             doc.Info.Title = "QuameTec Usage Report";
 
-            var titleFont      = new XFont("Arial", 14, XFontStyle.Bold);
-            var subtitleFont   = new XFont("Arial", 11, XFontStyle.Regular);
-            var sectionFont    = new XFont("Arial", 14, XFontStyle.Bold);
-            var labelFont      = new XFont("Arial", 10, XFontStyle.Regular);
-            var valueFont      = new XFont("Arial", 10, XFontStyle.Regular);
-            var statusFont     = new XFont("Arial", 14, XFontStyle.Bold);
-            var tableHeaderFnt = new XFont("Arial", 9, XFontStyle.Bold);
-            var tableCellFont  = new XFont("Arial", 9, XFontStyle.Regular);
-            var noDataFont     = new XFont("Arial", 10, XFontStyle.Italic);
+            var titleFont      = new XFont("Arial", 14, XFontStyleEx.Bold);
+            var subtitleFont   = new XFont("Arial", 11, XFontStyleEx.Regular);
+            var sectionFont    = new XFont("Arial", 14, XFontStyleEx.Bold);
+            var labelFont      = new XFont("Arial", 10, XFontStyleEx.Regular);
+            var valueFont      = new XFont("Arial", 10, XFontStyleEx.Regular);
+            var statusFont     = new XFont("Arial", 14, XFontStyleEx.Bold);
+            var tableHeaderFnt = new XFont("Arial", 9, XFontStyleEx.Bold);
+            var tableCellFont  = new XFont("Arial", 9, XFontStyleEx.Regular);
+            var noDataFont     = new XFont("Arial", 10, XFontStyleEx.Italic);
 
             // The rasterised PNG streams are kept on a list until the document has
             // been written to disk and are disposed afterwards.

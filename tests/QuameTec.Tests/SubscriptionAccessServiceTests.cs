@@ -1,0 +1,37 @@
+using System;
+using QuameTec.Application.DTOs;
+using QuameTec.Application.Services;
+using Xunit;
+
+namespace QuameTec.Tests
+{
+    public class SubscriptionAccessServiceTests
+    {
+        private readonly SubscriptionAccessService _service = new SubscriptionAccessService();
+
+        [Fact]
+        public void ActiveSubscriptionGrantsPremiumUntilItsEndDate()
+        {
+            Assert.True(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "active", EndDateUtc = DateTime.UtcNow.AddDays(3) }));
+            Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "active", EndDateUtc = DateTime.UtcNow.AddDays(-1) }));
+        }
+
+        [Fact]
+        public void InactiveUnknownOrMissingSubscriptionDeniesPremium()
+        {
+            Assert.False(_service.ResolvePremiumAccess(null));
+            Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "expired", EndDateUtc = DateTime.UtcNow.AddDays(30) }));
+            Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "mystery" }));
+            // The newer field wins over the legacy one.
+            Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "cancelled", Status = "active" }));
+        }
+
+        [Fact]
+        public void RawEndDateBlankIsOpenAndGarbageIsExpired()
+        {
+            Assert.False(_service.IsExpiredUtc(""));
+            Assert.True(_service.IsExpiredUtc("not a date"));
+            Assert.True(_service.IsExpiredUtc("2001-01-01T00:00:00Z"));
+        }
+    }
+}
