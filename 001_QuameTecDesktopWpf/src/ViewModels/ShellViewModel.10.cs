@@ -13,7 +13,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
-using PdfiumViewer;
 
 namespace QuameTec.Desktop.Wpf.ViewModels
 {
@@ -64,9 +63,9 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 // saved, so a fresh grant lifts an earlier revocation.
                 ClearDeviceRevokedMarker(); // explicit new pairing grant
                 // The mode is switched before it is persisted, so a failing switch throws into the
-                // catch without recording ReceiveFromMaster as the saved choice.
-                await SelectContentSourceModeAsync(ContentSourceMode.ReceiveFromMaster).ConfigureAwait(true);
-                PersistSourceChoice(ContentSourceMode.ReceiveFromMaster);
+                // catch without recording PairedLan as the saved choice.
+                await SelectContentSourceModeAsync(ContentSourceMode.PairedLan).ConfigureAwait(true);
+                PersistSourceChoice(ContentSourceMode.PairedLan);
 
                 IsOfflineSourceSetupVisible = false;
                 AuthResultDto stored = _offlineCredentialStore?.Load();

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using System.Windows;
 using QuameTec.Application.DTOs;
-using QuameTec.Desktop.Wpf.Services;
 using QuameTec.Domain.Enums;
 
 namespace QuameTec.Desktop.Wpf.ViewModels;

@@ -30,7 +30,7 @@ public sealed partial class ShellViewModel : BaseViewModel
         for (var i = 0; i < Chapters.Count; i++)
         {
             var card = Chapters[i];
-            if (!EnsureChapterAccess(card, showMessage: false))
+            if (!EnsureChapterAccess(card, showPurchaseDialog: false))
             {
                 continue;
             }
@@ -306,8 +306,6 @@ public sealed partial class ShellViewModel : BaseViewModel
             IsLibraryHouseLoading = false;
         }
     }
-
-    private static List<EbalbharatiBookRow>? _ebalbharatiBooksCache;
 
     private static List<EbalbharatiBookRow> LoadEbalbharatiBooksFromEmbeddedCsv()
     {

@@ -407,7 +407,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         }
 
         private async Task CheckPairedSessionStillValidAsync() {
-            if (SelectedContentSourceMode != ContentSourceMode.LocalLanClient) return;
+            if (SelectedContentSourceMode != ContentSourceMode.PairedLan) return;
 
             var validator = _pairedLanContentProvider as IPairedSessionValidator;
             if (validator == null) return;
@@ -438,8 +438,8 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             IsAdvancedLanSetupExpanded = false;
             IsOfflineSourceSetupVisible = true;
             _activeContentProvider = _localContentProvider;
-            SelectedContentSourceMode = ContentSourceMode.Offline;
-            PersistSourceChoice(ContentSourceMode.Offline);
+            SelectedContentSourceMode = ContentSourceMode.Local;
+            PersistSourceChoice(ContentSourceMode.Local);
             _ = LoadOfflineLibraryAsync();
         }
 

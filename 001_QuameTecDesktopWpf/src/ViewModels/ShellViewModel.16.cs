@@ -142,7 +142,7 @@ public sealed partial class ShellViewModel : BaseViewModel
     /// <summary>
     /// Executes the search for masters async.
     /// </summary>
-    public async void SearchForMastersCommand(object? _)
+    public async void SearchForMasters(object? _)
     {
         await SearchForMastersAsync();
     }
@@ -150,7 +150,7 @@ public sealed partial class ShellViewModel : BaseViewModel
     /// <summary>
     /// Executes the apply manual pairing host async.
     /// </summary>
-    public async void ApplyManualPairingHostCommand(object? _)
+    public async void ApplyManualPairingHost(object? _)
     {
         await ApplyManualPairingHostAsync();
     }
@@ -158,7 +158,7 @@ public sealed partial class ShellViewModel : BaseViewModel
     /// <summary>
     /// Executes the forced logout async.
     /// </summary>
-    public async void ForcedLogoutCommand(object? _)
+    public async void ForcedLogout(object? _)
     {
         // ConfigureAwait(true) keeps the continuation on the captured UI context, the same as a
         // plain await.

@@ -11,15 +11,12 @@ using System.Windows.Threading;
 using DrawingColor = System.Drawing.Color;
 using WpfButtonImageSource = System.Windows.Controls.Button;
 using WpfTabControlContentSource = System.Windows.Controls.TabControl;
-using QuameTec.Application.Security;
 using QuameTec.Application.DTOs;
 using QuameTec.Application.Interfaces;
 using QuameTec.Application.Services;
 using LibVLCSharp.Shared;
-using PdfiumViewer;
 using QuameTec.Desktop.Wpf.Views;
 using QuameTec.Domain.Enums;
-using QuameTec.Infrastructure.Configuration;
 using QuameTec.Infrastructure.Offline;
 
 namespace QuameTec.Desktop.Wpf.ViewModels

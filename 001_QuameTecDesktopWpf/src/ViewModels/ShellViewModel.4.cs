@@ -2,19 +2,9 @@ using QuameTec.Application.DTOs;
 using QuameTec.Application.Services;
 using QuameTec.Domain.Enums;
 using QuameTec.Domain.Entities;
-using QuameTec.Infrastructure.AI;
-using QuameTec.Infrastructure.Offline.Gemini;
 using QuameTec.Infrastructure.Offline.Security;
-using QuameTec.Infrastructure.Offline.Smart;
 using QuameTec.Infrastructure.Offline.Storage;
-using QuameTec.Infrastructure.Sharing.ContentSources;
-using QuameTec.Infrastructure.Sharing.Server;
-using QuameTec.Infrastructure.Video;
-using PdfiumViewer;
-using QuameTec.Application.Utilities;
 using QuameTec.Application.Interfaces;
-using QuameTec.Desktop.Wpf.Infrastructure.Navigation;
-using QuameTec.Desktop.Wpf.Services;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -926,5 +916,22 @@ namespace QuameTec.Desktop.Wpf.ViewModels
 
         private bool _isLanDiscoveryBusy;
         public bool IsLanDiscoveryBusy { get { return _isLanDiscoveryBusy; } private set { if (_isLanDiscoveryBusy == value) return; _isLanDiscoveryBusy = value; RaisePropertyChanged("IsLanDiscoveryBusy"); } }
+
+        /// <summary>
+        /// appSettings value, as ServiceRegistry reads it; missing or blank reads as null.
+        /// </summary>
+        private static string ReadSettingValue(string key)
+        {
+            var value = System.Configuration.ConfigurationManager.AppSettings[key];
+            return string.IsNullOrWhiteSpace(value) ? null : value;
+        }
+
+        /// <summary>
+        /// Anything missing or unparsable reads as false.
+        /// </summary>
+        private static bool ReadBooleanSettingValue(string key)
+        {
+            return bool.TryParse(ReadSettingValue(key), out var value) && value;
+        }
     }
 }

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using QuameTec.Application.DTOs;
 using QuameTec.Application.Interfaces;
-using QuameTec.Desktop.Wpf.Commands;
 using QuameTec.Desktop.Wpf.Views;
 
 namespace QuameTec.Desktop.Wpf.ViewModels
@@ -848,7 +847,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         /// standard selections are cleared through the backing fields, so their setters do not
         /// trigger cascading reloads while the lists are emptied.
         /// </summary>
-        private async void LoadMediumsAsync()
+        private async Task LoadMediumsAsync()
         {
             ReplaceItems(Mediums, new LookupItemDto[0]);
             ReplaceItems(Standards, new LookupItemDto[0]);
@@ -865,7 +864,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         /// The standard selection is cleared through its backing field, for the same reason as the
         /// medium and standard reset in LoadMediumsAsync.
         /// </summary>
-        private async void LoadStandardsAsync()
+        private async Task LoadStandardsAsync()
         {
             ReplaceItems(Standards, new LookupItemDto[0]);
             _selectedStandard = null;

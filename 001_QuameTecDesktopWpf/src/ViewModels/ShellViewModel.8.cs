@@ -13,13 +13,10 @@ using System.Windows.Input;
 using QuameTec.Application.DTOs;
 using QuameTec.Application.Services;
 using QuameTec.Application.UseCases;
-using QuameTec.Desktop.Wpf.Themes;
 using QuameTec.Domain.Entities;
 using QuameTec.Domain.Enums;
 using QuameTec.Infrastructure.Api;
 using QuameTec.Infrastructure.Diagnostics;
-using QuameTec.Infrastructure.Protection;
-using QuameTec.Infrastructure.Services;
 using Microsoft.Win32;
 
 namespace QuameTec.Desktop.Wpf.ViewModels;
@@ -332,12 +329,12 @@ public sealed partial class ShellViewModel : BaseViewModel
             return;
         }
 
-        if (config.PreferredMode == ContentSourceMode.ManualLan && _lanContentProvider is not null)
+        if (config.PreferredMode == ContentSourceMode.Lan && _lanContentProvider is not null)
         {
             ContentProviderAvailabilityDto availability = await _lanContentProvider.CheckAvailabilityAsync().ConfigureAwait(true);
             if (availability.IsAvailable)
             {
-                await SelectContentSourceModeAsync(ContentSourceMode.ManualLan).ConfigureAwait(true);
+                await SelectContentSourceModeAsync(ContentSourceMode.Lan).ConfigureAwait(true);
                 return;
             }
 

@@ -10,11 +10,6 @@ using QuameTec.Application.Interfaces;
 using QuameTec.Domain.Enums;
 using QuameTec.Infrastructure.Api;
 using QuameTec.Infrastructure.Offline.Pairing;
-using QuameTec.Infrastructure.Offline.Provisioning;
-using QuameTec.Infrastructure.Services;
-using QuameTec.Infrastructure.Storage;
-using QuameTec.Desktop.Wpf.Commands;
-using QuameTec.Desktop.Wpf.Services;
 
 namespace QuameTec.Desktop.Wpf.ViewModels;
 

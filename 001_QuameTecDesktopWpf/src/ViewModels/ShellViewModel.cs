@@ -27,19 +27,12 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         private readonly ILibraryApiClient _libraryApiClient;
         private readonly IUserSessionStore _userSessionStore;
         private AppSection _selectedSection;
-        private AuthScreen _currentScreen;
-        private string _statusMessage;
-        private bool _isBusy;
-        private bool _isDeviceLimitReached;
-        private string _deviceLimitMessage;
         /// <summary>
         /// Caps how many devices can be removed automatically during one sign-in;
         /// _autoDeviceRemovalAttempts counts against this limit.
         /// </summary>
         private const int MaxAutoDeviceRemovalsPerSignIn = 3;
         private int _autoDeviceRemovalAttempts;
-        private bool _isManageDevicesVisible;
-        private bool _isOfflineSettingsVisible;
         private string _manageDevicesStatusMessage;
 
         private readonly IOfflineCredentialStore _offlineCredentialStore;
@@ -114,7 +107,6 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         private int _activeAttemptId;
         private bool _isQuizScreenVisible;
         private bool _isQuizResultVisible;
-        private bool _isQuizSubjectsLoading;
         private int _quizCurrentIndex;
         private string _quizResultScoreText;
         private string _quizResultPercentageText;
@@ -174,27 +166,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         /// _showAllOfflinePackageExpiry expands it.
         /// </summary>
         private const int OfflinePackageExpiryCollapsedLimit = 5;
-        private bool _isForcedLogoutDeleteBusy;
-        private double _forcedLogoutDeleteProgressPercent;
-        private string _fieldInstallTokenStatusMessage;
-        private string _installRequestCode;
-        private string _installRequestStatusText;
-        private bool _isInstallRequestBusy;
-        private string _newRequestSchoolName;
-        private string _newRequestSchoolRegion;
-        private string _newRequestTechnicianMobile;
-        private string _newRequestEndUserMobile;
-        private string _newRequestEndUserFirstName;
-        private string _newRequestEndUserSurname;
-        private string _newRequestDeploymentType;
-        private string _newRequestPackageIds;
-        private bool _isPackageCatalogLoading;
-        private string _packageCatalogStatusMessage;
         private InstallAuthorizationToken _pendingFieldInstallToken;
-        private bool _isFieldInstallCompletionVisible;
-        private bool _isLicenseSyncBusy;
-        private bool _isProfileSyncBusy;
-        private string _profileSyncStatusMessage;
         private string _onlineWatermarkPhoneNumber;
         private readonly IFieldInstallApiClient _fieldInstallApiClient;
         private readonly ILicenseSyncService _licenseSyncService;
@@ -229,14 +201,6 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         private readonly IContentProvider _pairedLanContentProvider;
         private readonly IPairedClientCommandListener _pairedClientCommandListener;
         private IContentProvider _activeContentProvider;
-        private ContentSourceMode _selectedContentSourceMode;
-        private string _lanHostOrIp;
-        private string _lanSharedFolderName;
-        private string _lanUsername;
-        private string _lanPassword;
-        private bool _lanRequiresCredentials;
-        private string _lanTestConnectionStatusMessage;
-        private bool _isLanDiscoveryBusy;
         private bool _isLanConnectBusy;
         private string _lanDiscoveryStatusMessage;
         private bool _isOfflineSourceSetupVisible;
@@ -294,7 +258,6 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         private const string UncategorizedHierarchyLabel = "Uncategorized";
         private DispatcherTimer _pairedSessionRefreshTimer;
         private readonly ISubscriptionAccessService _subscriptionAccessService;
-        private string _relearnStatusMessage;
         /// <summary>
         /// Static, so the loaded book list is shared by every ShellViewModel instance for the life
         /// of the process.
