@@ -253,7 +253,7 @@ public sealed class ServiceRegistry
     /// <summary>
     /// UseCaddyProxy decides which of ApiBaseUrl and LocalProxyBaseUrl ActiveBaseUrl returns.
     /// </summary>
-    private static ApiConfiguration ReadApiConfiguration()
+    internal static ApiConfiguration ReadApiConfiguration()
     {
         return new ApiConfiguration
         {
@@ -279,7 +279,7 @@ public sealed class ServiceRegistry
     /// <summary>
     /// Anything missing or unparsable reads as false.
     /// </summary>
-    private static bool ReadBoolean(string key)
+    internal static bool ReadBoolean(string key)
     {
         return bool.TryParse(ConfigurationManager.AppSettings[key], out var value) && value;
     }
