@@ -78,7 +78,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     PairingStatusMessage = "Paired - now streaming from '" + config.MasterDeviceName + "'.";
                     await RefreshEntitlementsForCurrentUserAsync().ConfigureAwait(true);
                 }
-                else if (await TryBootstrapCredentialFromMasterAsync().ConfigureAwait(true))
+                else if (await TryAutoLoginPairedDeviceAsync().ConfigureAwait(true))
                 {
                     IsDeviceLockedOut = false;
                     SetCurrentScreen(AuthScreen.OfflineLibrary);

@@ -78,7 +78,7 @@ public sealed partial class ShellViewModel : BaseViewModel
 
         switch (section)
         {
-            case AppSection.Home:
+            case AppSection.Dashboard:
                 DashboardSectionTitle = "Today's learning snapshot";
                 DashboardSectionSubtitle = "Pick up where you left off with animation, AI, reports, and revision.";
                 break;

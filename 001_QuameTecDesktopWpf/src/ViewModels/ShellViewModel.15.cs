@@ -200,6 +200,11 @@ public sealed partial class ShellViewModel : BaseViewModel
         }
     }
 
+    private static void ReplaceItems<T>(ObservableCollection<T> target, params T[] items)
+    {
+        ReplaceItems(target, (IEnumerable<T>)items);
+    }
+
     private void RaiseLearningCollectionStates()
     {
         RaisePropertyChanged(nameof(HasSubjects));

@@ -314,15 +314,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 SetCurrentScreen(AuthScreen.Login);
             });
 
-            ShowOfflineLoginCommand = new RelayCommand(async _ =>
-            {
-                _loginFlowKind = LoginFlowKind.OfflineLogin;
-                ResetLoginForm();
-                SetCurrentScreen(AuthScreen.OfflineLicenseEntry);
-                // The offline licence screen is shown first, then the identity is loaded into it
-                // asynchronously.
-                await LoadOfflineExecutionIdentityAsync();
-            });
+            ShowOfflineLoginCommand = new RelayCommand(async _ => await ShowOfflineLoginAsync());
 
             ConfirmFieldInstallTokenCommand = new RelayCommand(_ =>
             {
@@ -355,51 +347,9 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 _ = LoadPackageCatalogAsync();
             });
 
-            SubmitInstallationRequestCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                InstallRequestStatusText = string.Empty;
-                IsInstallRequestBusy = true;
-                try
-                {
-                    // forceRefreshOverride is false for a normal submit. The
-                    // duplicate-confirmation command below passes true to submit again after the
-                    // user confirms.
-                    await SubmitInstallationRequestCoreAsync(forceRefreshOverride: false);
-                }
-                catch (Exception)
-                {
-                    ShowFieldInstallTokenValidationMessage("Unable to submit your request. Please try again.");
-                }
-                finally
-                {
-                    IsInstallRequestBusy = false;
-                }
-            }, _ => _fieldInstallApiClient != null);
+            SubmitInstallationRequestCommand = new RelayCommand(SubmitInstallationRequest, _ => _fieldInstallApiClient != null);
 
-            ConfirmSubmitAnotherRequestCommand = new RelayCommand(async _ =>
-            {
-                // The duplicate prompt is hidden before resubmitting, so it cannot stay open
-                // alongside the new result.
-                IsDuplicateRequestConfirmationVisible = false;
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                InstallRequestStatusText = string.Empty;
-                IsInstallRequestBusy = true;
-                try
-                {
-                    await SubmitInstallationRequestCoreAsync(forceRefreshOverride: true);
-                }
-                catch (Exception)
-                {
-                    ShowFieldInstallTokenValidationMessage("Unable to submit your request. Please try again.");
-                }
-                finally
-                {
-                    IsInstallRequestBusy = false;
-                }
-            });
+            ConfirmSubmitAnotherRequestCommand = new RelayCommand(ConfirmDuplicateInstallationRequest);
 
             WaitForApprovalCommand = new RelayCommand(_ =>
             {
@@ -416,126 +366,13 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 RemovePackagePickerRow(row as PackagePickerRowViewModel);
             });
 
-            CheckInstallationRequestStatusCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                InstallRequestStatusText = string.Empty;
-                IsInstallRequestBusy = true;
-                try
-                {
-                    await CheckInstallationRequestStatusCoreAsync();
-                }
-                catch (InvalidOperationException invalidOperation)
-                {
-                    // Only InvalidOperationException is caught here. Any other exception from the
-                    // status check goes past this handler, while the finally still clears the busy
-                    // flag.
-                    ShowFieldInstallTokenValidationMessage(TokenSessionErrorText(invalidOperation.Message));
-                }
-                finally
-                {
-                    IsInstallRequestBusy = false;
-                }
-            }, _ => _fieldInstallApiClient != null);
+            CheckInstallationRequestStatusCommand = new RelayCommand(CheckInstallationRequestStatus, _ => _fieldInstallApiClient != null);
 
-            FetchInstallationLicenseCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                InstallRequestStatusText = string.Empty;
-                IsInstallRequestBusy = true;
-                try
-                {
-                    await FetchInstallationLicenseCoreAsync();
-                }
-                catch (Exception exception) when (exception is InvalidOperationException or UnauthorizedAccessException)
-                {
-                    ShowFieldInstallTokenValidationMessage(TokenSessionErrorText(exception.Message));
-                }
-                finally
-                {
-                    IsInstallRequestBusy = false;
-                }
-            }, _ => _fieldInstallApiClient != null);
+            FetchInstallationLicenseCommand = new RelayCommand(FetchInstallationLicense, _ => _fieldInstallApiClient != null);
 
-            SyncLicenseNowCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                InstallRequestStatusText = string.Empty;
-                IsInstallRequestBusy = true;
-                try
-                {
-                    // The null-forgiving operator is backed by the command's CanExecute, which
-                    // requires _licenseSyncService to be set.
-                    LicenseSyncOutcome? outcome = await _licenseSyncService!.SyncNowAsync(AppBuildVersion);
-                    string message;
-                    // A null outcome means the device is no longer registered. That is checked
-                    // first, before any count is read.
-                    if (outcome is null)
-                        message = "Your device is no longer registered. Please register again when internet is available.";
-                    else if (outcome.RefreshSessionPending)
-                        message = outcome.ProfileSaveFailedAfterLicenseSave
-                            ? "Your license was synchronized successfully, but local profile details could not be saved right now. You may continue using the application, and profile details will be refreshed during the next automatic synchronization."
-                            : "Your license has been synchronized successfully. Your profile details will be available after your account is linked to a registered user.";
-                    else if (outcome.SuccessCount == 0 && outcome.FailureCount == 0 && outcome.ExpiryChanges.Count == 0 && outcome.AccessChanges.Count == 0)
-                        message = "Licence synchronization completed. There are no registered devices to synchronize.";
-                    else
-                    {
-                        List<string> parts = new List<string>();
-                        if (outcome.FailureCount > 0)
-                            parts.Add($"{outcome.FailureCount} {(outcome.FailureCount == 1 ? "device" : "devices")} could not synchronize");
-                        parts.AddRange(outcome.AccessChanges);
-                        parts.AddRange(outcome.ExpiryChanges);
-                        // Failures and changes are listed one per line. Only when none exist does
-                        // the message fall back to the success count, for example "Licence
-                        // synchronization completed for 2 devices."
-                        message = parts.Count > 0
-                            ? string.Join("\n", parts)
-                            : $"Licence synchronization completed for {outcome.SuccessCount} {(outcome.SuccessCount == 1 ? "device" : "devices")}.";
-                    }
-                    FieldInstallTokenStatusMessage = message;
-                    RaiseLicenseSyncPropertiesChanged();
-                    // The outcome is non-null here, because the null case above only sets a
-                    // message and still reaches this line.
-                    OfflineLicenseUserProfileText = outcome.UserProfileText;
-                    // The session is reloaded only once the licence is linked to a user. While a
-                    // refresh is pending, there is no matching session to load.
-                    if (!outcome.RefreshSessionPending)
-                    {
-                        LoadSessionIfItMeansUs();
-                    }
-                }
-                catch (Exception)
-                {
-                    FieldInstallTokenStatusMessage = "Could not synchronize licence right now. Please try again.";
-                }
-                finally
-                {
-                    IsInstallRequestBusy = false;
-                }
-            }, _ => _licenseSyncService != null);
+            SyncLicenseNowCommand = new RelayCommand(SyncLicenseNow, _ => _licenseSyncService != null);
 
-            SyncProfileDetailsNowCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                InstallRequestStatusText = string.Empty;
-                IsInstallRequestBusy = true;
-                try
-                {
-                    await SyncProfileDetailsNowCoreAsync();
-                }
-                catch (Exception)
-                {
-                    FieldInstallTokenStatusMessage = "Could not refresh profile details right now. Please try again.";
-                }
-                finally
-                {
-                    IsInstallRequestBusy = false;
-                }
-            }, _ => _dashboardApiClient != null);
+            SyncProfileDetailsNowCommand = new RelayCommand(SyncProfileDetailsNow, _ => _dashboardApiClient != null);
 
             AcknowledgeFieldInstallCompletionCommand = new RelayCommand(_ =>
             {
@@ -564,123 +401,13 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 IsOfflineSettingsVisible = false;
             });
 
-            SelectLocalContentSourceCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
+            SelectLocalContentSourceCommand = new RelayCommand(ChooseLocalContentSource);
 
-                // Both LAN content flags are cleared and persisted before checking scope, so LAN
-                // and paired content are turned off even when the local source is not permitted.
-                LanConfiguration cfg = _lanConfigurationService!.Get();
-                cfg.UseMasterLanContent = false;
-                cfg.UsePairedLanContent = false;
-                _lanConfigurationService.Update(cfg);
-                // Any Master hosting this PC was doing stops when it switches to its own local
-                // content.
-                _masterHostingService?.Stop();
+            SaveLanSettingsCommand = new RelayCommand(SaveLanSettings, _ => _lanConfigurationService != null);
 
-                if (ScopePermitsLocalOwnerMode)
-                {
-                    _activeContentProvider = _localContentProvider;
-                    // The paired session is dropped and its refresh timer stopped before the
-                    // offline metadata is reloaded from the local provider.
-                    DisconnectPairedSession();
-                    StopPairedSessionRefreshTimer();
-                    MasterModeDashboardSummaryText = null;
-                    IsMasterModeDashboardSummaryVisible = false;
-                    RaiseLanUiPropertiesChanged();
-                    FieldInstallTokenStatusMessage = "Using this PC's own local QuameTec installation.";
-                    await InitializeOfflineMetadataAsync();
-                }
-                else
-                {
-                    FieldInstallTokenStatusMessage = "Local source is not enabled.";
-                }
-            });
+            TestLanConnectionCommand = new RelayCommand(TestLanConnection, _ => _lanContentProvider != null);
 
-            SaveLanSettingsCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-
-                // Master LAN settings cannot be saved while this PC is hosting as Master.
-                if (_isMasterHosting)
-                {
-                    FieldInstallTokenStatusMessage = "Please turn off MasterMode before using Master Lan.";
-                    return;
-                }
-
-                if (ScopePermitsMasterMode)
-                {
-                    if (_masterHostingService is null)
-                    {
-                        FieldInstallTokenStatusMessage = "Master LAN hosting is not available on this PC.";
-                        return;
-                    }
-
-                    // Turning on Master Mode while viewing another Master's content needs explicit
-                    // confirmation, because the paired session is disconnected below.
-                    if (_isPairedSessionActive
-                        && !SimpleYesNoConfirmDialog.Show(
-                            "Connected to another Master server",
-                            "This PC is currently viewing another Master server's content.\nTurning on Master Mode here will disconnect from that other Master Server.",
-                            this,
-                            new[] { "Use this PC as Master Server" }))
-                    {
-                        // Resync the toggles with the unchanged persisted state.
-                        RefreshLanSettingsFromConfiguration();
-                        FieldInstallTokenStatusMessage = "Master Mode was not enabled.";
-                        return;
-                    }
-
-                    // The paired session must be torn down before hosting starts, so this PC is
-                    // never both a paired client and a Master.
-                    DisconnectPairedSession();
-                    StopPairedSessionRefreshTimer();
-                    MasterModeDashboardSummaryText = null;
-                    IsMasterModeDashboardSummaryVisible = false;
-                    IsMasterModeEnabled = true;
-                    ApplyMasterHostingToggle(true);
-                    FieldInstallTokenStatusMessage = "Master Mode updated.";
-                    return;
-                }
-
-                LanConfiguration cfg = _lanConfigurationService!.Get();
-                FieldInstallTokenStatusMessage = "Content visibility/admin access settings for this PC are not enabled. Please contact QuameTec administrator.";
-            }, _ => _lanConfigurationService != null);
-
-            TestLanConnectionCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-
-                LanConfiguration cfg = _lanConfigurationService!.Get();
-                // A server is tested only when LAN is enabled and a Master has been discovered.
-                // Otherwise the origin is null and the command stops with guidance.
-                string? serverOrigin = cfg.LanServerEnabled ? cfg.DiscoveredMasterServer : null;
-                if (string.IsNullOrWhiteSpace(serverOrigin))
-                {
-                    FieldInstallTokenStatusMessage = "Save LAN settings and turn Master Mode on before testing the connection.";
-                    return;
-                }
-
-                FieldInstallTokenStatusMessage = "Testing connection...";
-                string? error;
-                bool ok = await _lanContentProvider!.HealthCheckAsync(CancellationToken.None);
-                // The provider's LastError is used only when the health check fails. If it is
-                // blank, a generic message is shown.
-                error = ok ? null : _lanContentProvider.LastError;
-                FieldInstallTokenStatusMessage = ok
-                    ? "Connection successful."
-                    : (string.IsNullOrWhiteSpace(error) ? "Unable to connect to LAN server." : error);
-            }, _ => _lanContentProvider != null);
-
-            SearchNetworkCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                FieldInstallTokenStatusMessage = string.Empty;
-                await SearchNetworkAsync();
-            }, _ => _lanDiscoveryService != null && !IsLanDiscoveryBusy);
+            SearchNetworkCommand = new RelayCommand(SearchNetwork, _ => _lanDiscoveryService != null && !IsLanDiscoveryBusy);
 
             ConnectToDiscoveredServerCommand = new RelayCommand(async param =>
                 await ConnectToDiscoveredServerAsync(param as DiscoveredLanServerDto),
@@ -700,25 +427,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 ToggleMasterMode();
             }, _ => _masterHostingService != null);
 
-            SyncOfflineHierarchyCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                IsLocalSourceScanning = true;
-                OfflineStatusMessage = "Loading offline library...";
-                try
-                {
-                    await LoadOfflineLibraryAsync();
-                    OfflineStatusMessage = "Updated.";
-                }
-                catch (Exception)
-                {
-                    OfflineStatusMessage = "Could not load the offline library - try scanning again.";
-                }
-                finally
-                {
-                    IsLocalSourceScanning = false;
-                }
-            });
+            SyncOfflineHierarchyCommand = new RelayCommand(TriggerManualHierarchySyncTrigger);
 
             // Pairing request Accept/Reject and paired device management.
             AcceptPairingRequestCommand = new RelayCommand(
@@ -733,50 +442,13 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 param => RevokePairedDevice(param as PairedDeviceDto),
                 param => param is PairedDeviceDto);
 
-            SearchForMastersCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                await SearchForMastersAsync();
-            }, _ => _pairingDiscoveryService != null && !IsPairingDiscoveryBusy);
+            SearchForMastersCommand = new RelayCommand(SearchForMasters, _ => _pairingDiscoveryService != null && !IsPairingDiscoveryBusy);
 
             RequestPairingCommand = new RelayCommand(
                 async param => await RequestPairingAsync(param as DiscoveredMasterDto),
                 param => param is DiscoveredMasterDto);
 
-            ApplyManualPairingHostCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                if (_pairingDiscoveryService is null)
-                {
-                    FieldInstallTokenStatusMessage = "Pairing discovery is not available on this PC.";
-                    return;
-                }
-
-                string host = ManualPairingHostInput.Trim();
-                // A colon is required up front so that a bare IP without a port is rejected with
-                // the example format before parsing.
-                if (string.IsNullOrWhiteSpace(host) || !host.Contains(":"))
-                {
-                    FieldInstallTokenStatusMessage = "Enter the Master PC's IP address and port (e.g. 192.168.1.10:5128).";
-                    return;
-                }
-
-                string ipAddress;
-                int port;
-                try
-                {
-                    (ipAddress, port) = LanConnectionTargetValidator.SplitIpAndPort(host);
-                }
-                catch (ArgumentException argumentException)
-                {
-                    FieldInstallTokenStatusMessage = argumentException.Message;
-                    return;
-                }
-
-                // A manually entered host is wrapped as a discovered Master, so it takes the same
-                // pairing path as one found on the network.
-                await RequestPairingAsync(new DiscoveredMasterDto(ipAddress, port, "Master PC"));
-            });
+            ApplyManualPairingHostCommand = new RelayCommand(ApplyManualPairingHost);
 
             ShowOfflineSourceSetupCommand = new RelayCommand(_ =>
             {
@@ -815,7 +487,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 SetCurrentScreen(AuthScreen.Welcome);
             });
 
-            ForcedLogoutCommand = new RelayCommand(async _ => await ExecuteForcedLogoutAsync());
+            ForcedLogoutCommand = new RelayCommand(ForcedLogout);
 
             ReturnToWelcomeFromOfflineCommand = new RelayCommand(_ =>
             {
@@ -824,37 +496,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 SetCurrentScreen(AuthScreen.Welcome);
             });
 
-            RescanOfflinePackagesCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-
-                if (_usbDetectionService is null)
-                {
-                    OfflineStatusMessage = "USB scanning is not available on this PC.";
-                    return;
-                }
-
-                // The null-forgiving operator assumes the storage location service exists whenever
-                // USB detection does. PC-storage mode scans local storage instead of USB.
-                OfflineStorageLocationInfoDto storageLocation = _offlineStorageLocationService!.GetLocation();
-                if (storageLocation.StorageMode == OfflineStorageModes.PcStorage)
-                {
-                    await ScanPcStoragePackagesAsync();
-                    return;
-                }
-
-                IsLocalSourceScanning = true;
-                try
-                {
-                    // syncFirst is false, so a rescan only re-reads packages. The load-library
-                    // command passes true.
-                    await LoadOfflineLibraryAsync(syncFirst: false);
-                }
-                finally
-                {
-                    IsLocalSourceScanning = false;
-                }
-            });
+            RescanOfflinePackagesCommand = new RelayCommand(ScanForOfflinePackages);
 
             StopOfflineScanCommand = new RelayCommand(_ =>
             {
@@ -863,73 +505,9 @@ namespace QuameTec.Desktop.Wpf.ViewModels
 
             ImportOfflinePackageCommand = new RelayCommand(
                 async param => await ImportOfflinePackageAsync(param as DetectedOfflinePackageDto),
-                CanInteractWithDetectedPackage);
+                CanImportSelectedOfflinePackage);
 
-            ImportSelectedOfflinePackagesCommand = new RelayCommand(async _ =>
-            {
-                // Calling the filter with null tests whether a drive filter is active. If it is,
-                // only packages visible in the filtered view are imported. Otherwise every
-                // selected package is.
-                DetectedOfflinePackageDto[] selected = FilterDetectedOfflinePackageByDrive(null)
-                    ? OfflineDetectedPackagesView.OfType<DetectedOfflinePackageDto>().Where(p => p.IsSelected).ToArray()
-                    : OfflineDetectedPackages.Where(p => p.IsSelected).ToArray();
-
-                if (selected.Length == 0)
-                {
-                    OfflineStatusMessage = "Please select at least one package to load.";
-                    return;
-                }
-
-                // Playback is stopped before importing so that no content is in use while packages
-                // are written.
-                StopOfflinePlayback();
-                IsLocalSourceScanning = true;
-                int imported = 0;
-                int failed = 0;
-                try
-                {
-                    foreach (DetectedOfflinePackageDto package in selected)
-                    {
-                        // The per-package busy flag is set and cleared around each import. The
-                        // outer scanning flag covers the whole batch.
-                        IsOfflineImporting = true;
-                        OfflineStatusMessage = $"Loading: {package.DisplayTitle}";
-                        try
-                        {
-                            OfflineContentOperationResultDto result = await _offlineContentManager!.ImportPackageAsync(package);
-                            if (result.IsSuccess && result.Package is not null)
-                            {
-                                ApplyImportedPackageRow(package, result.Package);
-                                imported++;
-                            }
-                            else
-                            {
-                                package.ActionStatusMessage = "Load failed";
-                                failed++;
-                            }
-                        }
-                        catch (Exception)
-                        {
-                            package.ActionStatusMessage = "Load failed";
-                            failed++;
-                        }
-                        finally
-                        {
-                            IsOfflineImporting = false;
-                        }
-                    }
-
-                    OfflineStatusMessage = $"Loaded {imported} package(s).";
-                }
-                catch (OperationCanceledException)
-                {
-                    OfflineStatusMessage = $"Loading stopped. {imported} package(s) loaded.";
-                }
-                finally
-                {
-                    IsLocalSourceScanning = false;
-                }
-            });
+            ImportSelectedOfflinePackagesCommand = new RelayCommand(ImportSelectedOfflinePackages);
 
             // Selects every signature-verified package.
             SelectAllOfflinePackagesCommand = new RelayCommand(_ =>
@@ -956,31 +534,9 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 OfflineStatusMessage = "Selection cleared.";
             });
 
-            LoadOfflineLibraryCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                IsLocalSourceScanning = true;
-                OfflineStatusMessage = "Loading offline library...";
-                try
-                {
-                    await LoadOfflineLibraryAsync(syncFirst: true);
-                    OfflineStatusMessage = "Updated.";
-                }
-                catch (Exception)
-                {
-                    OfflineStatusMessage = "Could not load the offline library - try scanning again.";
-                }
-                finally
-                {
-                    IsLocalSourceScanning = false;
-                }
-            });
+            LoadOfflineLibraryCommand = new RelayCommand(LoadOfflineLibrary);
 
-            RefreshInstalledPackagesCommand = new RelayCommand(async _ =>
-            {
-                DismissFieldInstallTokenValidationMessage();
-                await RefreshInstalledPackagesAsync();
-            });
+            RefreshInstalledPackagesCommand = new RelayCommand(RefreshOfflineLibrary);
 
             DismissPackageExpiryNoticeCommand = new RelayCommand(_ => { PackageExpiryNoticeMessage = null; });
 
@@ -1023,30 +579,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 OpenDeleteOfflineStandardConfirmation(param as string);
             });
 
-            ConfirmDeleteOfflinePackageCommand = new RelayCommand(async _ =>
-            {
-                // The typed phrase is checked again on execute, not only through CanExecute,
-                // before anything is deleted.
-                if (!IsDeletePackageConfirmationMet())
-                {
-                    return;
-                }
-
-                // The pending target is read before the prompt is closed and the input is cleared.
-                // A package target wins over a scope target when both are set.
-                OfflinePackageOptionViewModel? target = _pendingDeletePackage;
-                IsDeletePackageConfirmationPromptVisible = false;
-                DeleteConfirmationInputText = string.Empty;
-
-                if (target is not null)
-                {
-                    await DeleteOfflinePackageAndRefreshAsync(target.PackageId, target.DisplayName);
-                }
-                else if (_pendingDeleteScope is not null && _pendingDeleteScopeValue is not null)
-                {
-                    await DeleteOfflineScopeAndRefreshAsync(_pendingDeleteScope, _pendingDeleteScopeValue);
-                }
-            }, _ => !IsOfflineDeleteBusy
+            ConfirmDeleteOfflinePackageCommand = new RelayCommand(async _ => await ConfirmDeleteOfflinePackageAsync(), _ => !IsOfflineDeleteBusy
                     && NormalizeForConfirmation(DeleteConfirmationInputText) == DeleteConfirmationPhrase);
 
             CancelDeleteOfflinePackageCommand = new RelayCommand(_ =>
@@ -1077,25 +610,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 await RemoveDeviceAsync(param as DeviceInfoViewModel);
             });
 
-            ManageDevicesCommand = new RelayCommand(async _ =>
-            {
-                try
-                {
-                    IsManageDevicesLoading = true;
-                    LoadingMessage = "Loading your devices...";
-                    IsManageDevicesVisible = true;
-                    // The switch-profile commands are wired before the account and devices load,
-                    // so they are ready when the lists fill in.
-                    WireSwitchProfileCommands();
-                    await LoadAccountAsync();
-                    await LoadManagedDevicesAsync();
-                }
-                finally
-                {
-                    IsManageDevicesLoading = false;
-                    LoadingMessage = string.Empty;
-                }
-            });
+            ManageDevicesCommand = new RelayCommand(async _ => await OpenManageDevicesAsync());
 
             CloseManageDevicesCommand = new RelayCommand(_ =>
             {
@@ -1107,131 +622,15 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 await RemoveManagedDeviceAsync(param as DeviceInfoViewModel);
             });
 
-            ShowSignUpCommand = new RelayCommand(async _ =>
-            {
-                ResetLoginForm();
-                SetCurrentScreen(AuthScreen.SignUp);
-                await LoadSelectionDataAsync();
-            });
+            ShowSignUpCommand = new RelayCommand(SubmitSignup);
 
-            SubmitLoginCommand = new RelayCommand(async _ =>
-            {
-                IsSupportNumberAvailable = false;
-                await ExecuteBusyOperationAsync(async () =>
-                {
-                    string number = LoginMobileNumber;
-                    string password = LoginPassword;
-                    // A ten-digit entry is taken as a local number and gets the +91 prefix, so
-                    // "9876543210" becomes "+919876543210". Any other length, including one
-                    // already starting with "+", is sent as typed.
-                    string fullNumber = number.Length == 10 ? "+91" + number : number;
-                    OtpResponseDto otpResponse = await _authApiClient.LoginPrecheckAsync(new LoginPrecheckRequestDto
-                    {
-                        MobileNumber = fullNumber,
-                        Password = password
-                    });
-                    await ShowLoginPrecheckOutcomeAsync(otpResponse);
-                }, ex =>
-                {
-                    // Only network-level failures (no connection, a cancelled or timed-out
-                    // request) send the user to offline licence entry. Server errors stay on this
-                    // screen and show their message instead.
-                    if (ex is HttpRequestException || ex is TaskCanceledException || ex.InnerException is TimeoutException)
-                    {
-                        StatusMessage = "Check your internet connection and try again.";
-                        SetCurrentScreen(AuthScreen.OfflineLicenseEntry);
-                        // This call is not awaited, so the screen switch above takes effect at
-                        // once while the offline identity loads in the background.
-                        LoadOfflineExecutionIdentityAsync();
-                    }
-                    else
-                    {
-                        StatusMessage = ex.Message;
-                    }
-                });
-            });
+            SubmitLoginCommand = new RelayCommand(ExecuteSubmitLogin);
 
-            SubmitLoginOtpCommand = new RelayCommand(async _ =>
-            {
-                await ExecuteBusyOperationAsync(async () =>
-                {
-                    string number = LoginMobileNumber;
-                    // The OTP step must rebuild the number exactly as the precheck did, or the
-                    // server would see a different mobile number from the one the code was sent
-                    // to.
-                    string fullNumber = number.Length == 10 ? "+91" + number : number;
-                    AuthSessionResponseDto authSessionResponse = await _authApiClient.VerifyLoginOtpAsync(new VerifyLoginOtpRequest
-                    {
-                        MobileNumber = fullNumber,
-                        Otp = LoginOtp,
-                        DeviceId = _deviceInfoService.GetDeviceId(),
-                        DeviceName = _deviceInfoService.GetDeviceName(),
-                        DeviceType = _deviceInfoService.GetDeviceType(),
-                        DeviceOs = _deviceInfoService.GetDeviceOs(),
-                        AppVersion = AppBuildVersion
-                    });
-                    await ApplyAuthenticatedSessionAsync(authSessionResponse);
-                }, ex =>
-                {
-                    // Same offline fallback as the login precheck. A failed OTP verify caused by
-                    // the network moves to offline licence entry rather than leaving the user
-                    // stuck.
-                    if (ex is HttpRequestException || ex is TaskCanceledException || ex.InnerException is TimeoutException)
-                    {
-                        StatusMessage = "Check your internet connection and try again.";
-                        SetCurrentScreen(AuthScreen.OfflineLicenseEntry);
-                        LoadOfflineExecutionIdentityAsync();
-                    }
-                    else
-                    {
-                        StatusMessage = ex.Message;
-                    }
-                });
-            });
+            SubmitLoginOtpCommand = new RelayCommand(ExecuteSubmitLoginOtp);
 
-            SubmitSignUpCommand = new RelayCommand(async _ =>
-            {
-                await ExecuteBusyOperationAsync(async () =>
-                {
-                    // Both checks run before any network call, so a mismatch or weak password
-                    // never reaches the server. They return early with the busy wrapper still
-                    // active, so its cleanup still runs.
-                    if (SignUpPassword != SignUpConfirmPassword) { StatusMessage = "Password and confirm password must match."; return; }
-                    if (!IsStrongPassword(SignUpPassword)) { StatusMessage = "Password must be at least 8 characters and include letters and numbers."; return; }
+            SubmitSignUpCommand = new RelayCommand(ExecuteSubmitSignUp);
 
-                    string number = SignUpMobileNumber;
-                    // The same ten-digit rule as login, so a user who signs up with ten digits and
-                    // later logs in with ten digits maps to the same full number.
-                    string fullNumber = number.Length == 10 ? "+91" + number : number;
-                    OtpResponseDto otpResponse = await _authApiClient.SignUpAsync(BuildSignUpRequest(fullNumber));
-                    StatusMessage = otpResponse.Message;
-                    // The screen moves to OTP entry only on success. On failure the server's
-                    // message stays visible on the sign-up form.
-                    if (otpResponse.IsSuccess) { SetCurrentScreen(AuthScreen.SignUpOtp); }
-                });
-            });
-
-            SubmitSignUpOtpCommand = new RelayCommand(async _ =>
-            {
-                await ExecuteBusyOperationAsync(async () =>
-                {
-                    string number = SignUpMobileNumber;
-                    // Must match the number used in SignUpAsync above, since the OTP was issued
-                    // for that exact string.
-                    string fullNumber = number.Length == 10 ? "+91" + number : number;
-                    AuthSessionResponseDto authSessionResponse = await _authApiClient.VerifySignUpOtpAsync(new VerifySignUpOtpRequest
-                    {
-                        MobileNumber = fullNumber,
-                        Otp = SignUpOtp,
-                        DeviceId = _deviceInfoService.GetDeviceId(),
-                        DeviceName = _deviceInfoService.GetDeviceName(),
-                        DeviceType = _deviceInfoService.GetDeviceType(),
-                        DeviceOs = _deviceInfoService.GetDeviceOs(),
-                        AppVersion = AppBuildVersion
-                    });
-                    await ApplyAuthenticatedSessionAsync(authSessionResponse);
-                });
-            });
+            SubmitSignUpOtpCommand = new RelayCommand(ExecuteSubmitSignUpOtp);
 
             OpenProfileCommand = new RelayCommand(_ => { SelectSection(AppSection.Profile); });
 
@@ -1241,64 +640,10 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 if (result == MessageBoxResult.Yes) Logout();
             });
 
-            SwitchProfileCommand = new RelayCommand(async param =>
-            {
-                // Nothing happens for a non-profile parameter, for the profile that is already
-                // current, or when there is no main local profile to fall back on.
-                if (param is not SelectableProfileViewModel targetBinding || targetBinding.IsCurrent ||
-                    _mainLocalProfile is not { } mainProfile)
-                {
-                    return;
-                }
-
-                await ExecuteBusyOperationAsync(async () =>
-                {
-                    SwitchProfileVisibleError = string.Empty;
-                    ProfileSwitchState switchState = await _authApiClient.GetCurrentMainAuthAsync(_deviceInfoService.GetDeviceId());
-
-                    // When switching is enabled on the server, or the account is in its lock grace
-                    // period, the disabled overlay is shown and no switch is tried. The main
-                    // profile's phone number is used when no support number is given.
-                    if (switchState.ProfileSwitchEnabled || switchState.IsInLockGrace)
-                    {
-                        ShowProfileDisabledOverlay(
-                            detailBlue: switchState.BlueDetailLine!,
-                            primarySupportMobile: switchState.PrimarySupportMobile ?? mainProfile.PhoneNumber);
-                        return;
-                    }
-
-                    SignInSwitchProfileEnterCredentialState(targetBinding);
-                    // The old current binding is notified before the switch completes, so the
-                    // IsCurrent flags in the list refresh together.
-                    CurrentLocalProfile?.GetBinding()?.RaisePropertyChanged(nameof(SelectableProfileViewModel.IsCurrent));
-                    RaisePropertyChanged(nameof(CurrentLocalProfile));
-                    foreach (SelectableProfileViewModel b in SwitchProfileOtherSelectableProfiles) { b.RaisePropertyChanged(nameof(SelectableProfileViewModel.IsCurrent)); }
-                    IsSwitchProfileOverlayVisible = true;
-
-                    SwitchProfileAuthenticationResultDto result =
-                        await _authApiClient.SwitchProfileAsync(
-                            new SwitchProfileCredentialRequest
-                            {
-                                PhoneNumber = targetBinding.PhoneNumber,
-                                Password = string.Empty,
-                            },
-                            _deviceInfoService.GetDeviceId(),
-                            switchState.ProfileSwitchId);
-
-                    await ApplySwitchProfileResultAsync(targetBinding, result);
-                });
-            });
+            SwitchProfileCommand = new RelayCommand(async _ => await ShowSwitchProfileDialogAsync());
 
             // Change Class - lets the user update Board + Standard.
-            ChangeClassCommand = new RelayCommand(async _ =>
-            {
-                await ExecuteBusyOperationAsync(async () =>
-                {
-                    LoadingMessage = "Loading class options...";
-                    await LoadSelectionDataAsync(true);
-                    SyncProfileSelections();
-                });
-            });
+            ChangeClassCommand = new RelayCommand(async _ => await ShowChangeClassDialogAsync());
 
             ChapterPreferenceCommand = new RelayCommand(_ => { MessageBox.Show("Contact support to update your free chapter preferences.", "Free Chapter Preference", MessageBoxButton.OK, MessageBoxImage.Information); });
 
@@ -1309,12 +654,12 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             });
 
             // Menu shortcuts
-            MyBookmarksCommand = new RelayCommand(_ => SelectSection(AppSection.Checklist));
+            MyBookmarksCommand = new RelayCommand(_ => SelectSection(AppSection.Bookmarks));
             DownloadedContentCommand = new RelayCommand(_ =>
             {
                 MessageBox.Show("Download content option willl be available soon.", "Downloaded Content", MessageBoxButton.OK, MessageBoxImage.Information);
             });
-            SubscriptionsCommand = new RelayCommand(_ => SelectSection(AppSection.Subscriptions));
+            SubscriptionsCommand = new RelayCommand(_ => SelectSection(AppSection.SubscriptionPlans));
             ContactSalesCommand = new RelayCommand(_ =>
             {
                 MessageBox.Show("Contact our Sales Executive:\nPhone: +91 00000 00000\nEmail: sales@tutoring.example", "Contact Sales", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -1456,13 +801,13 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 {
                     // Routing depends on the exact card titles built for the dashboard. A card
                     // whose title does not match does nothing.
-                    if (card.Title == "Learn with Animation") SelectSection(AppSection.Learn);
+                    if (card.Title == "Learn with Animation") SelectSection(AppSection.Learning);
                     else if (card.Title == "QuizzBuddy AI") SelectSection(AppSection.AiQuiz);
-                    else if (card.Title == "Library House") SelectSection(AppSection.Library);
-                    else if (card.Title == "Re-learn") SelectSection(AppSection.ReLearn);
+                    else if (card.Title == "Library House") SelectSection(AppSection.LibraryHouse);
+                    else if (card.Title == "Re-learn") SelectSection(AppSection.Relearn);
                 }
             });
-            PracticeAgainCommand = new RelayCommand(_ => { SelectSection(AppSection.Learn); });
+            PracticeAgainCommand = new RelayCommand(_ => { SelectSection(AppSection.Learning); });
             RemoveBookmarkCommand = new RelayCommand(parameter => { if (parameter is BookmarkItemViewModel item) { _ = RemoveBookmarkItemAsync(item); } });
             UpgradePlanCommand = new RelayCommand(parameter =>
             {
@@ -1472,106 +817,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
 
             RetryClockCheckCommand = new RelayCommand(_ => RetryClockCheckAsync());
 
-            RetrySystemTimeCheckCommand = new RelayCommand(async _ =>
-            {
-                SystemTimeDiagnosticCheckMessage = null;
-                SystemTimeDiagnosticDetail = null;
-                SystemTimeDiagnosticForceDialogInSimulator = null;
-
-                // The time check service lives on the App object. Under any other Application type
-                // the diagnostic is reported as unavailable.
-                var service = global::System.Windows.Application.Current is QuameTec.Desktop.Wpf.App currentApp
-                    ? currentApp.SystemTimeCheckService
-                    : null;
-                if (service is null)
-                {
-                    SystemTimeDiagnosticCheckMessage = "Diagnostic check unavailable on this device.";
-                    return;
-                }
-
-                var result = await service.RetryAsync();
-                switch (result.Kind)
-                {
-                    case SystemTimeCheckResultKind.YourSystemIsCorrect:
-                        SystemTimeDiagnosticCheckMessage = "Your system is working fine. If you are still experiencing the issue, please contact support.";
-                        break;
-                    case SystemTimeCheckResultKind.InternetConnectionIssue:
-                        SystemTimeDiagnosticCheckMessage = "Possibly your internet connection is not working.";
-                        break;
-                    case SystemTimeCheckResultKind.Inconclusive:
-                        SystemTimeDiagnosticCheckMessage = "Unable to determine right now. Please check your connection and try again.";
-                        break;
-                    case SystemTimeCheckResultKind.NeedsAttention:
-                        SystemTimeDiagnosticCheckMessage = result.AffectedOfflineFeaturesDescription is null
-                            ? "You may need to update the system clock manually for some services to work."
-                            : $"You may need to update the system clock manually for {result.AffectedOfflineFeaturesDescription} to work.";
-                        if (result.Diagnostics is not null)
-                        {
-                            _systemTimeDiagnostics = result.Diagnostics;
-                            _systemTimeDiagnosticCachedClockSnapshot = result.CachedClockSnapshotForDisplay;
-                            SystemTimeDiagnosticDetail = result.Diagnostics.FormatAffectedServerHttpResults();
-                        }
-                        if (global::System.Windows.Application.Current is QuameTec.Desktop.Wpf.App clockProbeApp)
-                        {
-                            // Cached clock drift and display strategy are cleared, so the next
-                            // check queries again instead of reusing the result that needed
-                            // attention.
-                            clockProbeApp.ClockDriftQueryService.ClearCacheForDiagnosticRetry();
-                            clockProbeApp.SystemTimeRemediationFlow.ClearDisplayStrategyCache();
-                        }
-                        // The simulators are reset before being rebuilt from the new diagnostics,
-                        // so values from an earlier run never survive.
-                        _systemTimeDiagnosticClockSimulator = null;
-                        _systemTimeDiagnosticTimezoneSimulator = null;
-                        _systemTimeDiagnosticDateTimeSettingsSimulator = null;
-                        if (result.Diagnostics is not null)
-                        {
-                            _systemTimeDiagnosticForceDialogInSimulator = result.Diagnostics.ForceDialogInSimulator;
-                        }
-                        if (result.Diagnostics is not null)
-                        {
-                            string existingSnapshotJson = _systemTimeDiagnosticUserSupportSimulator?.SupportSnapshotJson
-                                ?? QuameTec.Domain.Helpers.SystemTimeUserSupportDiagnosticTrigger
-                                    .NormalizeClockTimezoneSupportSnapshotJson(null);
-                            _systemTimeDiagnosticUserSupportSimulator =
-                                QuameTec.Domain.Helpers.SystemTimeUserSupportDiagnosticTrigger
-                                    .FromDiagnosticJsonPayload(
-                                        result.Diagnostics.ForceDialogInSimulator,
-                                        existingSnapshotJson);
-                            // The rebuilt trigger is marked as not manually requested, because
-                            // this came from an automatic retry.
-                            _systemTimeDiagnosticUserSupportSimulator = _systemTimeDiagnosticUserSupportSimulator with
-                            {
-                                IsManuallyRequested = false
-                            };
-                        }
-                        else
-                        {
-                            _systemTimeDiagnosticUserSupportSimulator = null;
-                        }
-                        if (result.Diagnostics is not null && _systemTimeDiagnosticForceDialogInSimulator is { } phase3WasSimulator)
-                        {
-                            var app = global::System.Windows.Application.Current as QuameTec.Desktop.Wpf.App;
-                            if (app is not null)
-                            {
-                                _systemTimeDiagnosticClockSimulator = ClockDateTimeSupportTrigger
-                                    .FromDiagnosticJsonPayload(phase3WasSimulator, app.SystemTimeRemediationFlow.LastObservedClockSupport);
-                                _systemTimeDiagnosticTimezoneSimulator = app.SystemTimeRemediationFlow
-                                    .BuildClockTimezoneSimulatorFromCurrentObservedState(phase3WasSimulator);
-                            }
-                            else
-                            {
-                                // Without the App object, the clock simulator is built from a
-                                // normalised empty snapshot, and the timezone simulator stays
-                                // null.
-                                _systemTimeDiagnosticClockSimulator = new ClockDateTimeSupportTrigger(
-                                    phase3WasSimulator,
-                                    ClockDateTimeSupportTrigger.NormalizeClockSupportSnapshotJson(null));
-                            }
-                        }
-                        break;
-                }
-            });
+            RetrySystemTimeCheckCommand = new RelayCommand(RetrySystemTimeCheck);
             OpenUpdateUrlCommand = new RelayCommand(_ =>
             {
                 if (!string.IsNullOrWhiteSpace(_updateUrl))

@@ -902,7 +902,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 {
                     case AppSection.Learning:
                         return "pack://application:,,,/QuameTec.Desktop.Wpf;component/Assets/Banners/learn_with_animation_hero.png";
-                    case AppSection.Downloads:
+                    case AppSection.AiQuiz:
                         return "pack://application:,,,/QuameTec.Desktop.Wpf;component/Assets/Banners/quizbuddy_ai_hero.png";
                     case AppSection.Reports:
                         return "pack://application:,,,/QuameTec.Desktop.Wpf;component/Assets/Banners/report_hero.png";
@@ -1034,7 +1034,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         /// </summary>
         public bool IsBannerVisible => IsSectionSelected(AppSection.Dashboard);
 
-        public bool IsDownloadsSectionSelected => IsSectionSelected(AppSection.Downloads);
+        public bool IsDownloadsSectionSelected => IsSectionSelected(AppSection.AiQuiz);
 
         public bool IsLibraryHouseSectionSelected => IsSectionSelected(AppSection.LibraryHouse);
 

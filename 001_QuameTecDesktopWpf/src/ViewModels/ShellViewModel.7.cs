@@ -67,7 +67,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     Title = "Subjects",
                     IconText = "SB",
                     IconPath = "pack://application:,,,/QuameTec.Desktop.Wpf;component/Assets/Sidebar/sb_subjects_icon.png",
-                    Section = Domain.Enums.AppSection.Subjects
+                    Section = Domain.Enums.AppSection.Learning
                 },
                 new SidebarNavigationItemViewModel
                 {
@@ -95,7 +95,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     Title = "Re-Learn",
                     IconText = "RL",
                     IconPath = "pack://application:,,,/QuameTec.Desktop.Wpf;component/Assets/Sidebar/sb_redo_icon.png",
-                    Section = Domain.Enums.AppSection.Revision
+                    Section = Domain.Enums.AppSection.Relearn
                 },
                 new SidebarNavigationItemViewModel
                 {
@@ -625,7 +625,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 PairingConfigurationDto pairingConfig = _pairingConfigurationService.GetConfiguration();
                 if (!string.IsNullOrWhiteSpace(pairingConfig.MasterIpAddress) && pairingConfig.HasStoredToken)
                 {
-                    if (await TryBootstrapCredentialFromMasterAsync().ConfigureAwait(true))
+                    if (await TryAutoLoginPairedDeviceAsync().ConfigureAwait(true))
                     {
                         IsDeviceLockedOut = false;
                         AuthResultDto? credential = _offlineCredentialStore?.Load();

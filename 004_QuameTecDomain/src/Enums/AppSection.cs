@@ -15,6 +15,9 @@ namespace QuameTec.Domain.Enums
         Relearn,
         Bookmarks,
         SubscriptionPlans,
-        Login
+        Login,
+        Learning,
+        AiQuiz,
+        LibraryHouse
     }
 }
