@@ -6,6 +6,7 @@ namespace QuameTec.Infrastructure.Media
     public enum PlaybackMachineClass
     {
         Normal,
-        Weak
+        Weak,
+        Compatibility
     }
 }

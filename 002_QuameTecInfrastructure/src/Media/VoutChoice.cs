@@ -7,6 +7,7 @@ namespace QuameTec.Infrastructure.Media
     {
         Default,
         Direct3D9,
-        DirectDraw
+        DirectDraw,
+        WinstoreCompatible
     }
 }
