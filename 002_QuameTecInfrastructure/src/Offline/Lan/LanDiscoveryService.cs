@@ -378,7 +378,7 @@ namespace QuameTec.Infrastructure.Offline.Lan
         /// operational, non-loopback, non-link-local IPv4 address. Returns <c>null</c> if none is
         /// found.
         /// </summary>
-        private static string GetLocalSubnetPrefix()
+        internal static string GetLocalSubnetPrefix()
         {
             foreach (NetworkInterface networkInterface in NetworkInterface.GetAllNetworkInterfaces())
             {
