@@ -51,7 +51,7 @@ namespace QuameTec.Infrastructure.Offline.Pairing
 
                 _listener = listener;
                 ActivePort = ((IPEndPoint)listener.LocalEndpoint).Port;
-                Task.Run(() => AcceptLoopAsync(listener));
+                Task.Run(() => PairingRoutes.AcceptLoopAsync(listener, Handle));
                 return ActivePort;
             }
         }
@@ -77,24 +77,6 @@ namespace QuameTec.Infrastructure.Offline.Pairing
             catch (SocketException)
             {
                 return null;
-            }
-        }
-
-        private async Task AcceptLoopAsync(TcpListener listener)
-        {
-            while (true)
-            {
-                TcpClient client;
-                try
-                {
-                    client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
-                }
-                catch (Exception)
-                {
-                    return; // stopped
-                }
-
-                Task.Run(() => Handle(client));
             }
         }
 

@@ -1,5 +1,7 @@
 using System;
 using System.Globalization;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 
 namespace QuameTec.Infrastructure.Offline.Pairing
 {
@@ -45,6 +47,25 @@ namespace QuameTec.Infrastructure.Offline.Pairing
         public static string Url(string host, int port, string route)
         {
             return string.Format(CultureInfo.InvariantCulture, "http://{0}:{1}{2}{3}", host, port, BasePath, route);
+        }
+
+        /// <summary>Hands each accepted connection to <paramref name="handle"/> on its own task until the listener stops.</summary>
+        public static async Task AcceptLoopAsync(TcpListener listener, Action<TcpClient> handle)
+        {
+            while (true)
+            {
+                TcpClient client;
+                try
+                {
+                    client = await listener.AcceptTcpClientAsync().ConfigureAwait(false);
+                }
+                catch (Exception)
+                {
+                    return; // stopped
+                }
+
+                Task.Run(() => handle(client));
+            }
         }
     }
 }
