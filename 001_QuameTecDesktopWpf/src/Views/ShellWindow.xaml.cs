@@ -35,6 +35,10 @@ namespace QuameTec.Desktop.Wpf.Views
         private long _lpLength;
         private PdfRenderer _pdfRenderer;
         private PdfDocument _pdfDocument;
+        // The slot that holds LpPlayerContainer: the dashboard's, or the offline library's while
+        // that screen shows. _lpPlayingOffline tells which kind of lesson reached its end.
+        private Border _lpSlot;
+        private bool _lpPlayingOffline;
 
         private const int WatermarkSizeWindowed = 28;
         private const int WatermarkSizeFullscreen = 48;
@@ -98,6 +102,8 @@ namespace QuameTec.Desktop.Wpf.Views
             _vlc.StateChanged += OnVlcStateChanged;
             _vlc.Buffering += OnVlcBuffering;
             _vlc.EndReached += OnVlcEndReached;
+            _vlc.PlaybackFailed += OnVlcPlaybackFailed;
+            _lpSlot = LpPlayerContainerSlot;
 
             // Pdfium renderer is hosted in PdfViewerHost.Child; its cursor is kept at the default arrow.
             _pdfRenderer = new PdfRenderer();
@@ -110,8 +116,12 @@ namespace QuameTec.Desktop.Wpf.Views
             var viewModel = registry.CreateShellViewModel();
             viewModel.VideoSourceRequested += OnVideoSourceRequested;
             viewModel.PdfViewerRequested += OnPdfViewerRequested;
+            viewModel.OfflineStreamRequested += OnOfflineStreamRequested;
+            viewModel.ScrollFieldInstallFormToTopRequested += OnScrollFieldInstallFormToTopRequested;
             viewModel.PropertyChanged += OnViewModelPropertyChanged;
             DataContext = viewModel;
+            // The view model may already have opened the offline library while it was being built.
+            MoveLessonPlayerTo(viewModel.IsOfflineLibraryVisible ? OfflinePlayerSlot : LpPlayerContainerSlot);
         }
 
         private void OnVideoSourceRequested(object sender, Uri uri)
@@ -230,11 +240,64 @@ namespace QuameTec.Desktop.Wpf.Views
             UpdateTimeDisplay(0, 0);
             LpSeekBar.Value = 0;
             LpPlayPauseIcon.Text = "⏸";
+            _lpPlayingOffline = false;
 
             // AbsoluteUri is passed for both network and file URIs so the player always gets a
             // fully qualified address.
             string playArg = uri.AbsoluteUri;   // always use AbsoluteUri — libvlc handles both http and file://
             _vlc.Play(playArg);
+        }
+
+        /// <summary>
+        /// Offline lessons arrive as a decrypting stream (with a factory for fresh readers); a null
+        /// request means stop. The display is reset as in PlayVideo.
+        /// </summary>
+        private void OnOfflineStreamRequested(object sender, OfflineStreamRequest request)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                if (request == null)
+                {
+                    _vlc.Stop();
+                    return;
+                }
+
+                _lpIsSeeking = false;
+                _lpLength = 0;
+                UpdateTimeDisplay(0, 0);
+                LpSeekBar.Value = 0;
+                LpPlayPauseIcon.Text = "⏸";
+                _lpPlayingOffline = true;
+                _vlc.PlayFromStream(request.InitialStream, request.CreateStream, request.IsPairedSource);
+            });
+        }
+
+        /// <summary>
+        /// Queued after the Error state update, so the player's status line ends on this message.
+        /// </summary>
+        private void OnVlcPlaybackFailed(string message)
+        {
+            Dispatcher.BeginInvoke(new Action(() => LpStatusText.Text = message));
+        }
+
+        private void OnScrollFieldInstallFormToTopRequested(object sender, EventArgs e)
+        {
+            Dispatcher.BeginInvoke(new Action(() => FieldInstallScrollViewer.ScrollToTop()));
+        }
+
+        /// <summary>
+        /// Moves LpPlayerContainer into the given slot. While fullscreen the container stays in the
+        /// popup and ExitFullscreen returns it to the new slot.
+        /// </summary>
+        private void MoveLessonPlayerTo(Border slot)
+        {
+            if (ReferenceEquals(_lpSlot, slot)) return;
+            if (!_isFullscreen)
+            {
+                _lpSlot.Child = null;
+                slot.Child = LpPlayerContainer;
+            }
+            _lpSlot = slot;
         }
 
         // ── VLC position events → update seekbar ──────────────────────────────
@@ -329,6 +392,13 @@ namespace QuameTec.Desktop.Wpf.Views
             {
                 LpPlayPauseIcon.Text = "▶";
                 LpStatusText.Text = "Finished";
+                // The finished lesson is recorded and the next one in its list follows.
+                var vm = DataContext as ShellViewModel;
+                if (vm == null) return;
+                if (_lpPlayingOffline)
+                    vm.RecordOfflineLessonPlaybackCompletedAndAutoAdvance();
+                else
+                    vm.RecordOnlineLessonPlaybackCompletedAndAutoAdvance();
             }));
         }
 
@@ -426,7 +496,7 @@ namespace QuameTec.Desktop.Wpf.Views
             _isFullscreen = true;
 
             // Detach player from slot, create popup window
-            LpPlayerContainerSlot.Child = null;
+            _lpSlot.Child = null;
 
             // Owner keeps the popup tied to this window; Topmost with no border over a maximized
             // window covers the whole screen.
@@ -462,7 +532,7 @@ namespace QuameTec.Desktop.Wpf.Views
 
             // Move the video view back
             _fullscreenWindow.Content = null;
-            LpPlayerContainerSlot.Child = LpPlayerContainer;
+            _lpSlot.Child = LpPlayerContainer;
 
             LpFullscreenIcon.Text = "⛶";
             _fullscreenWindow.Close();
@@ -557,6 +627,9 @@ namespace QuameTec.Desktop.Wpf.Views
                 var vm = DataContext as ShellViewModel;
                 if (vm == null) return;
 
+                // Offline lessons play in the offline library's slot, online ones in the dashboard's.
+                MoveLessonPlayerTo(vm.IsOfflineLibraryVisible ? OfflinePlayerSlot : LpPlayerContainerSlot);
+
                 // Clear OTP boxes when returning to the login / sign-up screens
                 if (vm.CurrentScreen == AuthScreen.Login)
                     ClearOtpBoxes(LoginOtp1, LoginOtp2, LoginOtp3, LoginOtp4, LoginOtp5, LoginOtp6);
@@ -566,6 +639,15 @@ namespace QuameTec.Desktop.Wpf.Views
                 // out and can take focus.
                 if (vm.CurrentScreen == AuthScreen.LoginOtp)
                     Dispatcher.BeginInvoke(new Action(() => LoginOtp1.Focus()), DispatcherPriority.Input);
+            }
+
+            // The view model empties the LAN password after saving or reloading; the box follows.
+            if (e.PropertyName == nameof(ShellViewModel.LanPassword)
+                && DataContext is ShellViewModel lanVm
+                && string.IsNullOrEmpty(lanVm.LanPassword)
+                && LanPasswordBox.Password.Length > 0)
+            {
+                LanPasswordBox.Password = string.Empty;
             }
 
             // Pause the lesson video when switching away from the Learning section
@@ -784,6 +866,7 @@ namespace QuameTec.Desktop.Wpf.Views
                 _vtPlayer = new VlcPlayerHost();
                 _vtPlayer.SetHwnd(_vtPanel.Handle);
                 _vtPlayer.StateChanged += OnVtStateChanged;
+                _vtPlayer.PlaybackFailed += message => Dispatcher.BeginInvoke(new Action(() => VtStatusText.Text = message));
             }
 
             string url = VtUrlBox?.Text?.Trim();
@@ -943,6 +1026,59 @@ namespace QuameTec.Desktop.Wpf.Views
             return ts.TotalHours >= 1
                 ? $"{(int)ts.TotalHours}:{ts.Minutes:D2}:{ts.Seconds:D2}"
                 : $"{ts.Minutes:D2}:{ts.Seconds:D2}";
+        }
+
+        // ── Offline library: folder import, storage folder, usage report, LAN password ──
+
+        private async void BrowseImportFolder_OnClick(object sender, RoutedEventArgs e)
+        {
+            var vm = DataContext as ShellViewModel;
+            if (vm == null) return;
+            string folder;
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Choose a folder that holds a QuameTecOffline package" })
+            {
+                if (dialog.ShowDialog() != System.Windows.Forms.DialogResult.OK) return;
+                folder = dialog.SelectedPath;
+            }
+            await vm.InspectManualImportFolderAsync(folder);
+        }
+
+        private void ChangeOfflineStorageLocation_OnClick(object sender, RoutedEventArgs e)
+        {
+            var vm = DataContext as ShellViewModel;
+            if (vm == null) return;
+            using (var dialog = new System.Windows.Forms.FolderBrowserDialog { Description = "Choose the folder for offline content" })
+            {
+                if (dialog.ShowDialog() == System.Windows.Forms.DialogResult.OK)
+                    vm.SetOfflineStorageLocation(dialog.SelectedPath);
+            }
+        }
+
+        private void ExportUsageReport_OnClick(object sender, RoutedEventArgs e)
+        {
+            var vm = DataContext as ShellViewModel;
+            if (vm == null) return;
+            var dialog = new Microsoft.Win32.SaveFileDialog
+            {
+                Filter = "PDF files (*.pdf)|*.pdf",
+                FileName = $"QuameTec_UsageReport_{DateTime.Now:yyyyMMdd_HHmmss}.pdf"
+            };
+            if (dialog.ShowDialog(this) != true) return;
+            try
+            {
+                var report = vm.BuildUsageReportForExport(out string userName, out string schoolOrVillage, out string licenseOrUserId, out string deviceId);
+                QuameTec.Infrastructure.Offline.Usage.UsageReportPdfGenerator.Generate(dialog.FileName, report, userName, schoolOrVillage, licenseOrUserId, deviceId);
+                MessageBox.Show($"Usage report saved to:\n{dialog.FileName}", "Saved", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            catch (Exception ex)
+            {
+                MessageBox.Show($"Could not save the usage report:\n{ex.Message}", "Error", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
+        }
+
+        private void LanPasswordBox_OnPasswordChanged(object sender, RoutedEventArgs e)
+        {
+            if (DataContext is ShellViewModel vm) vm.LanPassword = LanPasswordBox.Password;
         }
 
         // ── Time & Date Settings Button ──────────────────────────────────────
