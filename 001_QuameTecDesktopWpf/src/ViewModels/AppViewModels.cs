@@ -560,8 +560,9 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         public ObservableCollection<QuizAnswerOptionViewModel> Options { get; set; }
         public ObservableCollection<QuizMatchPairViewModel> MatchPairs { get; set; }
         /// <summary>
-        /// The type strings are compared exactly and case-sensitively. Any other value makes every
-        /// Is* flag false, and GetAnswer then returns null.
+        /// The type strings are compared exactly and case-sensitively. A fill-in-the-blank question
+        /// is answered by picking one of its options; any other value makes every Is* flag false,
+        /// and GetAnswer then returns null.
         /// </summary>
         public bool IsMcq => QuestionType == "mcq";
         public bool IsTrueFalse => QuestionType == "true_false";
@@ -573,7 +574,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         /// </summary>
         public string GetAnswer()
         {
-            if (IsMcq || IsTrueFalse)
+            if (IsMcq || IsTrueFalse || QuestionType == "fillintheblank")
             {
                 if (Options == null) return null;
                 // Takes the first selected option, so if several are flagged only the earliest
