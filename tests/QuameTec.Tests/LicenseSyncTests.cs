@@ -73,8 +73,7 @@ namespace QuameTec.Tests
             Directory.CreateDirectory(_folder);
             File.WriteAllBytes(_licenceFile, new byte[] { 1, 2, 3 });
 
-            _sync.GetStatus(); // the first read anchors the window at enrolment
-            var fresh = _sync.GetStatus();
+            var fresh = _sync.GetStatus(); // the first read anchors the window at enrolment
             Assert.True(fresh.HasTrackedLicense);
             Assert.False(fresh.IsGracePeriodExpired);
             Assert.Equal(15, fresh.DaysRemainingInGrace);

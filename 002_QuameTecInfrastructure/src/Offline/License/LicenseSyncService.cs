@@ -224,7 +224,7 @@ namespace QuameTec.Infrastructure.Offline.License
                     // Neither a sync nor a recorded enrollment time exists. Anchor the
                     // grace window to now and persist it, so this reflects an honest
                     // "never synced, X days remaining" instead of an expired banner.
-                    syncReference = DateTime.UtcNow;
+                    syncReference = now;
                     state.EnrolledUtc = syncReference.ToString("o");
                     try
                     {
