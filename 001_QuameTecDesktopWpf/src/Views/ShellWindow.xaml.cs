@@ -234,18 +234,23 @@ namespace QuameTec.Desktop.Wpf.Views
         /// </summary>
         private void PlayVideo(Uri uri)
         {
+            ResetLessonDisplay(offline: false);
+
+            // AbsoluteUri is passed for both network and file URIs so the player always gets a
+            // fully qualified address.
+            string playArg = uri.AbsoluteUri;   // always use AbsoluteUri — libvlc handles both http and file://
+            _vlc.Play(playArg);
+        }
+
+        private void ResetLessonDisplay(bool offline)
+        {
             // Reset seek state and time display so stale values aren't shown
             _lpIsSeeking = false;
             _lpLength = 0;
             UpdateTimeDisplay(0, 0);
             LpSeekBar.Value = 0;
             LpPlayPauseIcon.Text = "⏸";
-            _lpPlayingOffline = false;
-
-            // AbsoluteUri is passed for both network and file URIs so the player always gets a
-            // fully qualified address.
-            string playArg = uri.AbsoluteUri;   // always use AbsoluteUri — libvlc handles both http and file://
-            _vlc.Play(playArg);
+            _lpPlayingOffline = offline;
         }
 
         /// <summary>
@@ -262,12 +267,7 @@ namespace QuameTec.Desktop.Wpf.Views
                     return;
                 }
 
-                _lpIsSeeking = false;
-                _lpLength = 0;
-                UpdateTimeDisplay(0, 0);
-                LpSeekBar.Value = 0;
-                LpPlayPauseIcon.Text = "⏸";
-                _lpPlayingOffline = true;
+                ResetLessonDisplay(offline: true);
                 _vlc.PlayFromStream(request.InitialStream, request.CreateStream, request.IsPairedSource);
             });
         }
