@@ -270,7 +270,7 @@ public sealed class ServiceRegistry
     /// Missing, empty or whitespace-only settings all fall back, so a setting cannot be cleared to
     /// an empty string through config.
     /// </summary>
-    private static string ReadSetting(string key, string fallback)
+    internal static string ReadSetting(string key, string fallback)
     {
         var value = ConfigurationManager.AppSettings[key];
         return string.IsNullOrWhiteSpace(value) ? fallback : value;

@@ -918,20 +918,16 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         public bool IsLanDiscoveryBusy { get { return _isLanDiscoveryBusy; } private set { if (_isLanDiscoveryBusy == value) return; _isLanDiscoveryBusy = value; RaisePropertyChanged("IsLanDiscoveryBusy"); } }
 
         /// <summary>
-        /// appSettings value, as ServiceRegistry reads it; missing or blank reads as null.
+        /// appSettings value read by ServiceRegistry; missing or blank reads as null.
         /// </summary>
         private static string ReadSettingValue(string key)
         {
-            var value = System.Configuration.ConfigurationManager.AppSettings[key];
-            return string.IsNullOrWhiteSpace(value) ? null : value;
+            return Bootstrapper.ServiceRegistry.ReadSetting(key, null);
         }
 
-        /// <summary>
-        /// Anything missing or unparsable reads as false.
-        /// </summary>
         private static bool ReadBooleanSettingValue(string key)
         {
-            return bool.TryParse(ReadSettingValue(key), out var value) && value;
+            return Bootstrapper.ServiceRegistry.ReadBoolean(key);
         }
     }
 }
