@@ -17,35 +17,12 @@ using Xunit;
 namespace QuameTec.Tests
 {
     /// <summary>
-    /// UsbImportService and OfflineContentCleanupService with the program's OfflineCatalogRepository.
-    /// OfflineStoragePaths takes its base root from the per-user pointer file
-    /// (LocalApplicationData\QuameTec\offline-storage-location.txt); each test points it at a temp
-    /// folder and puts the previous pointer back afterwards.
+    /// UsbImportService and OfflineContentCleanupService with the program's OfflineCatalogRepository,
+    /// on a temp store (OfflineStoreTestBase).
     /// </summary>
     [Collection("OfflineStorageLocation")]
-    public class OfflineImportAndExpiryTests : IDisposable
+    public class OfflineImportAndExpiryTests : OfflineStoreTestBase
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "qt-offline-" + Guid.NewGuid().ToString("N"));
-        private readonly string _pointer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuameTec", "offline-storage-location.txt");
-        private readonly string _previousPointer;
-        private readonly IOfflineCatalogRepository _catalog = new OfflineCatalogRepository();
-
-        public OfflineImportAndExpiryTests()
-        {
-            _previousPointer = File.Exists(_pointer) ? File.ReadAllText(_pointer) : null;
-            Directory.CreateDirectory(Path.GetDirectoryName(_pointer));
-            File.WriteAllText(_pointer, Path.Combine(_root, "store"));
-            _catalog.EnsureCreated();
-        }
-
-        public void Dispose()
-        {
-            if (_previousPointer != null) File.WriteAllText(_pointer, _previousPointer);
-            else File.Delete(_pointer);
-            SQLiteConnection.ClearAllPools();
-            Directory.Delete(_root, true);
-        }
-
         /// <summary>Stands in front of the manifest-signature check: hands back the manifest as if manifest.sig verified.</summary>
         private sealed class AcceptingValidator : IPackageValidator
         {

@@ -23,34 +23,16 @@ namespace QuameTec.Tests
     /// <summary>
     /// The offline library jobs on the program's own storage classes, built as ServiceRegistry builds them: deleting
     /// packages (22), the storage folder (22/30), the usage report (29) and a LAN share as content source (25).
-    /// OfflineStoragePaths reads its base root from the per-user pointer file, pointed at a temp folder here as in
-    /// OfflineImportAndExpiryTests.
+    /// OfflineStoragePaths points at a temp store (OfflineStoreTestBase).
     /// </summary>
     [Collection("OfflineStorageLocation")]
-    public class OfflineLibraryTests : IDisposable
+    public class OfflineLibraryTests : OfflineStoreTestBase
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "qt-library-" + Guid.NewGuid().ToString("N"));
-        private readonly string _pointer = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "QuameTec", "offline-storage-location.txt");
-        private readonly string _previousPointer;
-        private readonly string _store;
-        private readonly IOfflineCatalogRepository _catalog = new OfflineCatalogRepository();
         private string _share;
 
-        public OfflineLibraryTests()
+        public override void Dispose()
         {
-            _previousPointer = File.Exists(_pointer) ? File.ReadAllText(_pointer) : null;
-            _store = Path.Combine(_root, "store");
-            Directory.CreateDirectory(Path.GetDirectoryName(_pointer));
-            File.WriteAllText(_pointer, _store);
-            _catalog.EnsureCreated();
-        }
-
-        public void Dispose()
-        {
-            if (_previousPointer != null) File.WriteAllText(_pointer, _previousPointer);
-            else File.Delete(_pointer);
-            SQLiteConnection.ClearAllPools();
-            Directory.Delete(_root, true);
+            base.Dispose();
             if (_share != null && Directory.Exists(_share)) Directory.Delete(_share, true);
         }
 

@@ -12,6 +12,10 @@ using QuameTec.Infrastructure.Offline.Pairing;
 using QuameTec.Infrastructure.Offline.Providers;
 using Xunit;
 
+// The Master's and the client's fixed ports (51823-51825) lie in the range the OS hands out to
+// other tests' sockets, and several tests share per-user files: run test classes one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace QuameTec.Tests
 {
     /// <summary>
