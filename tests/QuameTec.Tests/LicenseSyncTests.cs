@@ -32,12 +32,7 @@ namespace QuameTec.Tests
 
         public LicenseSyncTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _server = new ApiServer(port);
-            _server.Start();
+            _server = OnlineApiTests.StartServer();
 
             _fieldInstall = new FieldInstallApiClient(_http, _server.BaseUrl, string.Empty);
             _store = new LicenseSyncStateStore(Path.Combine(_folder, "license-sync-state.json"));

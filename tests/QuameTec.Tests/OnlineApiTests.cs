@@ -36,12 +36,7 @@ namespace QuameTec.Tests
 
         public OnlineApiTests()
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
-            _server = new ApiServer(port);
-            _server.Start();
+            _server = StartServer();
 
             var config = new ApiConfiguration
             {
@@ -65,6 +60,18 @@ namespace QuameTec.Tests
             _tests = new ChapterTestApiClient(_http, _sessions, "student/tests/by-chapter", "test/test-details", "test/start-test",
                 "test/submit-individual-answer", "test/attempt/update-status", "test/attempt/details");
             _fieldInstallHttp = new HttpClient(new HttpClientHandler { CheckCertificateRevocationList = false }) { Timeout = TimeSpan.FromSeconds(30) };
+        }
+
+        /// <summary>The stand-in on a free 127.0.0.1 port.</summary>
+        internal static ApiServer StartServer()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var server = new ApiServer(port);
+            server.Start();
+            return server;
         }
 
         public void Dispose()
