@@ -202,9 +202,9 @@ namespace QuameTec.Stubs
                 case "GET auth/getallboards":
                     return Ok(new { success = true, data = Table("boards") });
                 case "POST auth/getmediums":
-                    return Ok(new { success = true, data = Where("mediums", "board_id", Str(body, "board_id")) });
+                    return Ok(new { success = true, data = Where("mediums", "board_id", Str(body, "board_id")).Select(row => WithId(row, "medium_id")) });
                 case "POST auth/getstandards":
-                    return Ok(new { success = true, data = Where("standards", "medium_id", Str(body, "medium_id")) });
+                    return Ok(new { success = true, data = Where("standards", "medium_id", Str(body, "medium_id")).Select(row => WithId(row, "standard_id")) });
                 case "POST auth/login":
                     return Find("users", "mobile_number", mobile) == null
                         ? Fail(404, "This mobile number is not registered. Please sign up.")
@@ -923,6 +923,12 @@ namespace QuameTec.Stubs
         private List<Dictionary<string, object>> Where(string table, string key, string value)
         {
             return _tables[table].Where(row => Str(row, key) == value).ToList();
+        }
+
+        // The client reads an item's id from the first of id, board_id, medium_id, ... so a row answers its own id as "id".
+        private static Dictionary<string, object> WithId(Dictionary<string, object> row, string key)
+        {
+            return new Dictionary<string, object>(row) { ["id"] = row[key] };
         }
 
         private static string Str(Dictionary<string, object> row, string key)

@@ -130,9 +130,9 @@ namespace QuameTec.Tests
         public async Task SignUpCreatesTheStudentInTheChosenClass()
         {
             var board = (await _auth.GetBoardsAsync()).Single(b => b.Name == "Maharashtra State Board");
-            var medium = (await _auth.GetMediumsAsync(new LookupRequestDto { BoardId = board.Id })).Single(m => m.Name == "English");
-            var standards = await _auth.GetStandardsAsync(new LookupRequestDto { MediumId = medium.Id });
-            Assert.Equal(new[] { "9th", "10th" }, standards.Select(s => s.Name));
+            var medium = (await _auth.GetMediumsAsync(new LookupRequestDto { BoardId = board.Id })).Single(m => m.Name == "Marathi");
+            var tenth = Assert.Single(await _auth.GetStandardsAsync(new LookupRequestDto { MediumId = medium.Id }));
+            Assert.Equal("10th", tenth.Name);
             Assert.Equal("Student", (await _auth.GetUserTypesAsync()).Single().Name);
 
             const string mobile = "9123456780";
@@ -141,15 +141,14 @@ namespace QuameTec.Tests
             var result = await _auth.CompleteSignupAsync(new SignupProfileRequestDto
             {
                 FullName = "Ravi Kale", SchoolName = "New English School", BoardName = board.Name, MediumName = medium.Name,
-                StandardName = "9th", City = "Satara", MobileNumber = mobile
+                StandardName = tenth.Name, City = "Satara", MobileNumber = mobile
             });
             Assert.True(result.IsSuccess, result.Message);
             _sessions.Save(result, null);
 
             var profile = await _dashboard.GetStudentProfileAsync();
             Assert.Equal("Ravi Kale", profile.FullName);
-            Assert.Equal("9th", profile.StandardName);
-            Assert.Equal(new[] { "Mathematics" }, (await _content.GetSubjectsAsync()).Select(s => s.SubjectName));
+            Assert.Equal((medium.Id, tenth.Id, "10th"), (profile.MediumId, profile.StandardId, profile.StandardName));
         }
 
         [Fact]
