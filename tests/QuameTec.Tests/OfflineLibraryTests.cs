@@ -101,8 +101,8 @@ namespace QuameTec.Tests
         }
 
         /// <summary>
-        /// The report BuildUsageReportForExport hands to UsageReportPdfGenerator. The PDF itself is not made here: under
-        /// Mono PDFsharp's platform font resolver finds no "Arial" and the generator sets no font resolver.
+        /// The report BuildUsageReportForExport hands to UsageReportPdfGenerator. The PDF itself is not made here: the
+        /// generator draws with Windows' Arial, which this Linux machine doesn't have.
         /// </summary>
         [Fact]
         public void UsageReportCountsPlaybackPerLessonAndPerSubject()

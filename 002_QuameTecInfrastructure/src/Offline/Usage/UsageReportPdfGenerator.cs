@@ -8,6 +8,7 @@ using System.Reflection;
 using System.Windows.Forms;
 using QuameTec.Application.DTOs;
 using PdfSharp.Drawing;
+using PdfSharp.Fonts;
 using PdfSharp.Pdf;
 
 namespace QuameTec.Infrastructure.Offline.Usage
@@ -98,6 +99,8 @@ namespace QuameTec.Infrastructure.Offline.Usage
             var doc = new PdfDocument();
             doc.Info.Title = "QuameTec Usage Report";
 
+            // PDFsharp 6.2 finds Arial and the other Windows fonts only when this is set before its first font.
+            GlobalFontSettings.UseWindowsFontsUnderWindows = true;
             var titleFont      = new XFont("Arial", 14, XFontStyleEx.Bold);
             var subtitleFont   = new XFont("Arial", 11, XFontStyleEx.Regular);
             var sectionFont    = new XFont("Arial", 14, XFontStyleEx.Bold);
