@@ -476,6 +476,12 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             var justFinished = SelectedLessonVideo;
             if (justFinished is null) return;
 
+            // The finished lesson is reported completed first, so its badge and the counts follow.
+            if (await _contentApiClient.UpdateVideoProgressAsync(new VideoProgressUpdateRequestDto { TopicId = justFinished.TopicId, IsCompleted = 1 }).ConfigureAwait(true))
+            {
+                justFinished.IsCompleted = true;
+            }
+
             var index = LessonVideos.IndexOf(justFinished);
             // No advance from the last lesson, or when the finished video is no longer in
             // LessonVideos (for example after a chapter reload replaced the list).

@@ -778,6 +778,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     PdfViewerTitle = "Exam Paper";
                     IsPdfViewerVisible = true;
                     PdfViewerRequested?.Invoke(this, pdfUrl);
+                    _ = UpdateExamPaperViewCountAsync(ExamPapers.FirstOrDefault(p => p.QuestionPdfUrl == pdfUrl || p.AnswerPdfUrl == pdfUrl)?.PaperId);
                 }
             });
             OpenLibraryBookCommand = new RelayCommand(parameter =>

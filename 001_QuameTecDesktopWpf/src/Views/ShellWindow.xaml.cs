@@ -567,7 +567,8 @@ namespace QuameTec.Desktop.Wpf.Views
             if (player == null) return;
             if (!(DataContext is ShellViewModel viewModel)) return;
 
-            var text = viewModel.WatermarkPhoneNumber;
+            // An online lesson shows the number its own gate set; offline playback shows the offline one.
+            var text = viewModel.IsOfflinePlaybackActive ? viewModel.WatermarkPhoneNumber : viewModel.OnlineWatermarkPhoneNumber;
             if (string.IsNullOrWhiteSpace(text)) return;
 
             try
