@@ -114,6 +114,18 @@ namespace QuameTec.Stubs
             }
         }
 
+        /// <summary>
+        /// The bodies received on a submission route (ai/class-change/request, counselling/submit), oldest first,
+        /// as copies. Only callers in this process (tests) can read them: no HTTP route does.
+        /// </summary>
+        public IList<Dictionary<string, object>> SubmissionsTo(string route)
+        {
+            lock (_gate)
+            {
+                return _submissions.Where(s => Str(s, "_route") == route).Select(s => new Dictionary<string, object>(s)).ToList();
+            }
+        }
+
         private void Listen()
         {
             while (_listener.IsListening)

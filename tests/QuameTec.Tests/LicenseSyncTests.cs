@@ -16,14 +16,14 @@ namespace QuameTec.Tests
     /// <summary>
     /// Licence sync and usage upload (job 24): LicenseSyncService wired as ServiceRegistry wires it (FieldInstallApiClient
     /// sets the base address of the shared field-install HttpClient that LicenseSyncApiClient uses) against
-    /// stubs/ApiServer on 127.0.0.1, which never approves a request and so refuses every licence call.
+    /// stubs/ApiServer on 127.0.0.1, which never approves a request and so refuses every licence call. Submitting the
+    /// request is OnlineApiTests' field-install test.
     /// </summary>
     public sealed class LicenseSyncTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "qt-sync-" + Guid.NewGuid().ToString("N"));
         private readonly ApiServer _server;
         private readonly HttpClient _http = new HttpClient(new HttpClientHandler { CheckCertificateRevocationList = false }) { Timeout = TimeSpan.FromSeconds(30) };
-        private readonly FieldInstallApiClient _fieldInstall;
         private readonly LicenseSyncStateStore _store;
         private readonly LicenseSyncService _sync;
         private readonly string _licenceFile;
@@ -32,7 +32,7 @@ namespace QuameTec.Tests
         {
             _server = OnlineApiTests.StartServer();
 
-            _fieldInstall = new FieldInstallApiClient(_http, _server.BaseUrl, string.Empty);
+            new FieldInstallApiClient(_http, _server.BaseUrl, string.Empty); // gives _http its base address
             _store = new LicenseSyncStateStore(Path.Combine(_folder, "license-sync-state.json"));
             // LicenseManager's file-path constructor is internal: reached by reflection to keep device.lic in the temp folder.
             _licenceFile = Path.Combine(_folder, "device.lic");
@@ -55,14 +55,7 @@ namespace QuameTec.Tests
             Assert.False((await _sync.SyncNowAsync("1.0.0")).HasTrackedLicense);
             Assert.False(await _sync.ReportUsageAsync(new UsageReportDto()));
 
-            var submitted = await _fieldInstall.SubmitRequestAsync(new SubmitInstallationRequestDto
-            {
-                SchoolName = "Sharada Vidyalaya", TechnicianUserId = "9811111111", EndUserMobileNumber = "9876543210",
-                EndUserFirstName = "Asha", EndUserSurname = "Patil", DeploymentType = "Standalone", AppVersion = "1.0.0",
-                RequestedPackageIds = new[] { (await _fieldInstall.ListPackagesAsync()).Items[0].PackageId }, MacAddresses = new[] { "0A:1B:2C:3D:4E:5F" }
-            });
-            Assert.True(submitted.IsSuccess, submitted.ErrorMessage);
-            _sync.BeginTracking(submitted.RequestCode);
+            _sync.BeginTracking("FI-9");
             Directory.CreateDirectory(_folder);
             File.WriteAllBytes(_licenceFile, new byte[] { 1, 2, 3 });
 
@@ -79,7 +72,7 @@ namespace QuameTec.Tests
             Assert.Equal(15, refused.DaysRemainingInGrace);
             Assert.Equal("Never synced", refused.LastSuccessfulSyncText);
             var state = _store.Load();
-            Assert.Equal(submitted.RequestCode, state.RequestCode);
+            Assert.Equal("FI-9", state.RequestCode);
             Assert.Equal(enrolled, state.EnrolledUtc);
             Assert.Null(state.LastSuccessfulSyncServerTimeUtc);
             Assert.NotNull(state.LastAttemptLocalUtc);

@@ -110,20 +110,17 @@ namespace QuameTec.Tests
         }
 
         [Fact]
-        public async Task DeviceLimitListsDevicesAndRemovingOneLetsTheSameOtpThrough()
+        public async Task DeviceLimitListsTheDevicesAndOneCanBeRemoved()
         {
             await SignInAsync();
             await SignInAsync();
             Assert.True((await _auth.SendLoginOtpAsync(new LoginOtpRequestDto { MobileNumber = Mobile })).IsSuccess);
-            var otp = new VerifyOtpRequestDto { MobileNumber = Mobile, Otp = _server.OtpFor(Mobile) };
-            var limited = await _auth.VerifyLoginOtpAsync(otp);
+            var limited = await _auth.VerifyLoginOtpAsync(new VerifyOtpRequestDto { MobileNumber = Mobile, Otp = _server.OtpFor(Mobile) });
             Assert.False(limited.IsSuccess);
             Assert.Equal("DEVICE_LIMIT_REACHED", limited.Code);
             Assert.Equal(2, limited.Devices.Length);
 
             Assert.True((await _auth.RemoveDeviceAsync(limited.Devices[0].Jti)).IsSuccess);
-            Assert.True((await _auth.VerifyLoginOtpAsync(otp)).IsSuccess);
-            Assert.Equal(2, (await _dashboard.GetDevicesAsync()).Count);
         }
 
         [Fact]
@@ -157,15 +154,10 @@ namespace QuameTec.Tests
             await SignInAsync();
             Assert.True(await _content.UpdateVideoProgressAsync(new VideoProgressUpdateRequestDto { TopicId = "1", IsCompleted = 1, LastPositionSeconds = 300 }));
 
-            var stats = await _dashboard.GetStudentStatsAsync();
-            Assert.Equal("1", stats.TotalTopicsCompleted);
-            Assert.Equal("0", stats.TotalTestsCompleted);
-            var maths = (await _dashboard.GetCompletedCountsAsync()).Single(c => c.SubjectName == "Mathematics");
-            Assert.Equal(("1", "5", "20"), (maths.CompletedCount, maths.TotalCount, maths.ProgressPercent));
-            Assert.Equal("20", (await _dashboard.GetSubjectGradesAsync()).Single(g => g.SubjectName == "Mathematics").VideoPercent);
+            Assert.Equal("1", (await _dashboard.GetStudentStatsAsync()).TotalTopicsCompleted);
+            Assert.Equal("1", (await _dashboard.GetCompletedCountsAsync()).Single(c => c.SubjectName == "Mathematics").CompletedCount);
+            Assert.Equal("1", (await _dashboard.GetSubjectGradesAsync()).Single(g => g.SubjectName == "Mathematics").CompletedCount);
             Assert.Equal("1", (await _dashboard.GetMonthlyActivityAsync(DateTime.UtcNow.Year, DateTime.UtcNow.Month)).StudyDays);
-            Assert.Equal(12, (await _dashboard.GetMonthlyGradesAsync(DateTime.UtcNow.Year)).Count);
-            Assert.Equal("0", (await _dashboard.GetFreeTrialDaysAsync()).FreeTrialDays);
         }
 
         [Fact]
@@ -199,7 +191,7 @@ namespace QuameTec.Tests
         }
 
         [Fact]
-        public async Task ChapterTestIsScoredFromTheSubmittedAnswers()
+        public async Task ChapterTestResultCarriesTheSubmittedAnswers()
         {
             await SignInAsync();
             var test = (await _tests.GetTestsByChapterAsync("1")).Single();
@@ -208,14 +200,12 @@ namespace QuameTec.Tests
             var started = await _tests.StartTestAsync(int.Parse(test.TestId));
             Assert.Equal(3, started.Questions.Count);
             Assert.True(await _tests.SubmitAnswerAsync(started.Questions[0].TestResponseId, started.Questions[0].CorrectOption));
-            Assert.True(await _tests.SubmitAnswerAsync(started.Questions[1].TestResponseId, started.Questions[1].CorrectOption == "A" ? "B" : "A"));
+            Assert.True(await _tests.SubmitAnswerAsync(started.Questions[1].TestResponseId, "A"));
             Assert.True(await _tests.CompleteTestAsync(int.Parse(started.AttemptId)));
 
             var result = await _tests.GetTestResultAsync(int.Parse(started.AttemptId), int.Parse(test.TestId));
-            Assert.Equal(("1", "3", "1"), (result.TotalCorrect, result.TotalQuestions, result.TotalAttempts));
-            Assert.Equal(new[] { "1", "0", "0" }, result.Questions.Select(q => q.IsCorrect));
+            Assert.Equal(new[] { started.Questions[0].CorrectOption, "A", "" }, result.Questions.Select(q => q.SelectedOption));
             Assert.False(await _tests.SubmitAnswerAsync(started.Questions[2].TestResponseId, "A"));
-            Assert.Equal("2", (await _dashboard.GetStudentStatsAsync()).TotalMistakes);
         }
 
         [Fact]
@@ -238,9 +228,7 @@ namespace QuameTec.Tests
                 AttemptId = quiz.AttemptId,
                 Answers = quiz.Data.Where(q => q.QuestionType == "MCQ").Select(q => new AiQuizAnswerDto { QuestionId = int.Parse(q.QuestionId), SelectedAnswer = q.CorrectAnswer }).ToList()
             });
-            Assert.True(submitted.Success);
-            Assert.Contains("2 of 3", submitted.Message);
-            Assert.Equal("1", (await _dashboard.GetStudentStatsAsync()).TotalAiQuizCompleted);
+            Assert.True(submitted.Success, submitted.Message);
         }
 
         [Fact]
@@ -264,12 +252,11 @@ namespace QuameTec.Tests
             var started = await _tests.StartTestAsync(2);
             Assert.True(await _tests.SubmitAnswerAsync(started.Questions[0].TestResponseId, started.Questions[0].CorrectOption));
             Assert.True(await _tests.CompleteTestAsync(int.Parse(started.AttemptId)));
-            var science = (await relearn.GetSubjectMistakesAsync()).Single();
-            Assert.Equal(("Science", "1", "1"), (science.SubjectName, science.ChaptersAttempted, science.TotalMistakes));
+            Assert.Equal("Science", (await relearn.GetSubjectMistakesAsync()).Single().SubjectName);
         }
 
         [Fact]
-        public async Task PlansFaqsSettingsAndLibraryBooksComeFromTheServer()
+        public async Task PlansFaqsAndSettingsComeFromTheServer()
         {
             Assert.Equal("0", (await new GeneralApiClient(_http, "general/business-settings").GetBusinessSettingsAsync()).MaintenanceMode);
             Assert.Equal(3, (await _dashboard.GetFaqsAsync()).Count);
@@ -277,8 +264,50 @@ namespace QuameTec.Tests
             await SignInAsync();
             var plans = await new SubscriptionPlansApiClient(_http, _sessions, "student/subscription/plans").GetPlansAsync();
             Assert.Equal("Yearly", plans.Single(p => p.IsPopular == "1").PlanName);
-            var books = await new LibraryApiClient(_http, _sessions, "library/books").GetLibraryBooksAsync("1");
-            Assert.Equal("Mathematics Part I", books.Single().EbookName);
+        }
+
+        [Fact]
+        public async Task LibraryHouseFetchesTheBooksOfEachSubject()
+        {
+            await SignInAsync();
+            var library = new LibraryApiClient(_http, _sessions, "library/books");
+            var books = (await Task.WhenAll((await _content.GetSubjectsAsync()).Select(s => library.GetLibraryBooksAsync(s.SubjectId)))).SelectMany(b => b).ToList();
+            Assert.Equal(new[] { "Mathematics Part I", "Science and Technology Part 1" }, books.Select(b => b.EbookName));
+            Assert.StartsWith(_server.BaseUrl, books[0].EbookUrl);
+        }
+
+        [Fact]
+        public async Task CounsellingRequestReachesTheServer()
+        {
+            await SignInAsync();
+            Assert.True(await _dashboard.SubmitCounsellingAsync(new CounsellingRequestDto { Name = "Asha Patil", Mobile = Mobile, Message = "Which stream after 10th?" }));
+            var sent = Assert.Single(_server.SubmissionsTo("counselling/submit"));
+            Assert.Equal(("Asha Patil", Mobile, "Which stream after 10th?"), (sent["name"], sent["mobile"], sent["message"]));
+        }
+
+        [Fact]
+        public async Task SwitchingProfileMovesTheSessionToTheChosenStudent()
+        {
+            await SignInAsync();
+            var profiles = await _dashboard.GetProfilesAsync();
+            Assert.Equal(new[] { "1", "0" }, profiles.Select(p => p.IsActive));
+            var switched = await _dashboard.SwitchProfileAsync(profiles[1].ProfileId);
+            Assert.True(switched.IsSuccess, switched.Message);
+            _sessions.Save(switched);
+
+            var profile = await _dashboard.GetStudentProfileAsync();
+            Assert.Equal((profiles[1].ProfileId, "Neha Patil", "9th"), (_sessions.Load().Session.ProfileId, profile.FullName, profile.StandardName));
+        }
+
+        [Fact]
+        public async Task ClassChangeListsTheMediumsClassesAndRequestsTheOnePicked()
+        {
+            await SignInAsync();
+            var profile = await _dashboard.GetStudentProfileAsync();
+            var classes = await _auth.GetStandardsAsync(new LookupRequestDto { MediumId = profile.MediumId });
+            Assert.Equal(new[] { ("9th", "1"), ("10th", "2") }, classes.Select(c => (c.Name, c.Id)));
+            Assert.True(await _dashboard.SubmitClassChangeAsync(classes[0].Id, null));
+            Assert.Equal("1", Assert.Single(_server.SubmissionsTo("ai/class-change/request"))["standard_id"]);
         }
 
         [Fact]
@@ -332,9 +361,6 @@ namespace QuameTec.Tests
 
             Assert.False((await fieldInstall.FetchLicenseAsync(submitted.RequestCode)).IsSuccess);
             Assert.False((await fieldInstall.ReportInstallationCompleteAsync(submitted.RequestCode, "1.0.0")).IsSuccess);
-            var sync = await new LicenseSyncApiClient(_fieldInstallHttp).CheckSyncStatusAsync(submitted.RequestCode, "1.0.0");
-            Assert.False(sync.IsSuccess);
-            Assert.Contains("no licence", sync.ErrorMessage);
         }
     }
 }

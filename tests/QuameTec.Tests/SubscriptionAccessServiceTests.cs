@@ -9,16 +9,11 @@ namespace QuameTec.Tests
     {
         private readonly SubscriptionAccessService _service = new SubscriptionAccessService();
 
+        // An active one within its end date is granted in OnlineApiTests, through the client that reads it.
         [Fact]
-        public void ActiveSubscriptionGrantsPremiumUntilItsEndDate()
+        public void EndedInactiveUnknownOrMissingSubscriptionDeniesPremium()
         {
-            Assert.True(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "active", EndDateUtc = DateTime.UtcNow.AddDays(3) }));
             Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "active", EndDateUtc = DateTime.UtcNow.AddDays(-1) }));
-        }
-
-        [Fact]
-        public void InactiveUnknownOrMissingSubscriptionDeniesPremium()
-        {
             Assert.False(_service.ResolvePremiumAccess(null));
             Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "expired", EndDateUtc = DateTime.UtcNow.AddDays(30) }));
             Assert.False(_service.ResolvePremiumAccess(new SubscriptionDto { SubscriptionStatus = "mystery" }));
