@@ -12,22 +12,26 @@ using QuameTec.Application.Interfaces;
 using QuameTec.Domain.Entities;
 using QuameTec.Infrastructure.Offline.Dev;
 using QuameTec.Infrastructure.Offline.Lan;
+using QuameTec.Infrastructure.Offline.License;
 using QuameTec.Infrastructure.Offline.Providers;
 using QuameTec.Infrastructure.Offline.Security;
 using QuameTec.Infrastructure.Offline.Storage;
 using QuameTec.Infrastructure.Offline.Usage;
+using QuameTec.Infrastructure.Session;
 using Xunit;
 
 namespace QuameTec.Tests
 {
     /// <summary>
-    /// The offline library jobs on the program's own storage classes, built as ServiceRegistry builds them: deleting
-    /// packages (22), the storage folder (22/30), the usage report (29) and a LAN share as content source (25).
-    /// OfflineStoragePaths points at a temp store (OfflineStoreTestBase).
+    /// The offline library jobs on the program's own storage classes, built as ServiceRegistry builds them: playing an
+    /// imported lesson (21), deleting packages (22), the storage folder (22/30), the usage report (29), a LAN share as
+    /// content source (25) and forced logout (28). OfflineStoragePaths points at a temp store (OfflineStoreTestBase);
+    /// file-path constructors that are internal are reached by reflection.
     /// </summary>
     [Collection("OfflineStorageLocation")]
     public class OfflineLibraryTests : OfflineStoreTestBase
     {
+        private readonly EncryptionService _encryption = new EncryptionService(new IntegrityValidator());
         private string _share;
 
         public override void Dispose()
@@ -48,6 +52,35 @@ namespace QuameTec.Tests
                 return new OfflineContentItemDto { FileId = id, Title = "Lesson " + id, LocalEncryptedFilePath = path, DisplayOrder = i };
             }).ToList();
             _catalog.RegisterImportedPackage(manifest, items);
+        }
+
+        private static T Create<T>(Type type, params object[] args)
+        {
+            return (T)Activator.CreateInstance(type, BindingFlags.Instance | BindingFlags.NonPublic, null, args, null);
+        }
+
+        /// <summary>Encrypts a lesson to <paramref name="path"/> and puts its key in the package's key sidecar, in the plain-JSON form DevContentKeyStore reads.</summary>
+        private byte[] WriteLesson(string path, string packageId, string fileId)
+        {
+            var plain = Encoding.UTF8.GetBytes("lesson video " + fileId);
+            var key = new byte[32];
+            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(key);
+            using (var output = File.Create(path)) _encryption.Encrypt(new MemoryStream(plain), output, key);
+            Directory.CreateDirectory(Path.Combine(_store, "Metadata"));
+            File.WriteAllText(Path.Combine(_store, "Metadata", packageId + ".devkeys.json"), "{\"Keys\":{\"" + fileId + "\":\"" + Convert.ToBase64String(key) + "\"}}");
+            return plain;
+        }
+
+        /// <summary>What PlayOfflineContent (ShellViewModel.11) hands the player: the provider's stream, decrypted with the item's key.</summary>
+        private byte[] Play(IContentProvider provider, OfflineContentItemDto item)
+        {
+            Assert.True(provider.TryGetContentKey(item, out var key));
+            using (var stream = _encryption.CreateDecryptingStream(provider.OpenEncryptedStream(item), key))
+            using (var read = new MemoryStream())
+            {
+                stream.CopyTo(read);
+                return read.ToArray();
+            }
         }
 
         private sealed class Recorder : IProgress<int>
@@ -153,8 +186,7 @@ namespace QuameTec.Tests
         [Fact]
         public async Task LanShareListsSignedPackagesAndPlaysTheirLessons()
         {
-            var lanConfig = (ILanConfigurationService)Activator.CreateInstance(typeof(LanConfigurationService), BindingFlags.Instance | BindingFlags.NonPublic, null,
-                new object[] { Path.Combine(_root, "lan-config.json"), Path.Combine(_root, "lan-credential.bin") }, null);
+            var lanConfig = Create<ILanConfigurationService>(typeof(LanConfigurationService), Path.Combine(_root, "lan-config.json"), Path.Combine(_root, "lan-credential.bin"));
             var validator = new SignedFolders();
             IContentProvider lan = new LanContentProvider(lanConfig, new NetworkShareConnector(), validator, new DevContentKeyStore());
 
@@ -174,33 +206,61 @@ namespace QuameTec.Tests
             Assert.False(missing.IsAvailable);
             Assert.Contains("was not found", missing.Message);
 
-            var plain = Encoding.UTF8.GetBytes("lesson video bytes");
-            var key = new byte[32];
-            using (var rng = RandomNumberGenerator.Create()) rng.GetBytes(key);
-            var encryption = new EncryptionService(new IntegrityValidator());
             Directory.CreateDirectory(Path.Combine(_share, "pkg-lan"));
             File.WriteAllText(Path.Combine(_share, "pkg-lan", "manifest.json"), "{}");
-            using (var output = File.Create(Path.Combine(_share, "pkg-lan", "l1.hrenc")))
-                encryption.Encrypt(new MemoryStream(plain), output, key);
+            // The content key goes in the local Metadata folder.
+            var plain = WriteLesson(Path.Combine(_share, "pkg-lan", "l1.hrenc"), "pkg-lan", "l1");
             validator.Manifests["pkg-lan"] = new OfflineManifest { PackageId = "pkg-lan", Title = "Maths pack", Subject = "Maths", Files = new[] { new OfflineManifestEntry { FileId = "l1", Title = "Lines" } } };
             Directory.CreateDirectory(Path.Combine(_share, "pkg-unsigned"));
             File.WriteAllText(Path.Combine(_share, "pkg-unsigned", "manifest.json"), "{}");
             Directory.CreateDirectory(Path.Combine(_share, "no-manifest"));
-            // The content key sidecar in the local Metadata folder, in the plain-JSON form DevContentKeyStore reads.
-            Directory.CreateDirectory(Path.Combine(_store, "Metadata"));
-            File.WriteAllText(Path.Combine(_store, "Metadata", "pkg-lan.devkeys.json"), "{\"Keys\":{\"l1\":\"" + Convert.ToBase64String(key) + "\"}}");
 
             Assert.True((await lan.CheckAvailabilityAsync()).IsAvailable);
             var item = Assert.Single(await lan.GetContentAsync());
             Assert.Equal(("pkg-lan", "l1", "Maths", true), (item.PackageId, item.FileId, item.Subject, item.HasDevContentKey));
+            Assert.Equal(plain, Play(lan, item));
+        }
 
-            Assert.True(lan.TryGetContentKey(item, out var contentKey));
-            using (var stream = encryption.CreateDecryptingStream(lan.OpenEncryptedStream(item), contentKey))
-            using (var read = new MemoryStream())
-            {
-                stream.CopyTo(read);
-                Assert.Equal(plain, read.ToArray());
-            }
+        [Fact]
+        public async Task ImportedLessonPlaysBackThroughTheLocalProvider()
+        {
+            var keys = new DevContentKeyStore();
+            IContentProvider local = new LocalContentProvider(new OfflineContentManager(_catalog, keys), keys);
+            Register("pkg-a", "Maths", "a1");
+            var plain = WriteLesson(Path.Combine(_store, "Content", "pkg-a", "content", "a1.hrenc"), "pkg-a", "a1");
+
+            Assert.Equal(plain, Play(local, Assert.Single(await local.GetContentAsync())));
+        }
+
+        [Fact]
+        public async Task ForcedLogoutDeletesPackagesAndClearsCredentialLicenceAndUsage()
+        {
+            IOfflineContentManager manager = new OfflineContentManager(_catalog, new DevContentKeyStore());
+            IOfflineCredentialStore credential = new FileOfflineCredentialStore(Path.Combine(_root, "offline-session.json"));
+            var keys = Create<IKeyManager>(typeof(KeyManager), new IntegrityValidator(), Path.Combine(_root, "device.key"));
+            var licences = Create<ILicenseManager>(typeof(LicenseManager), keys, Path.Combine(_root, "device.lic"));
+            IUsageTrackingService usage = new UsageTrackingService(_catalog);
+            usage.EnsureCreated();
+            Register("pkg-a", "Maths", "a1");
+            credential.Save(new AuthResultDto { IsSuccess = true, AccessToken = "tok" });
+            // Bound to another device, so a licence left behind reads as Tampered without reaching the signature check.
+            licences.PersistLicense(new OfflineLicense { LicenseId = "L-1", DeviceId = "another-device", AllowedPackageIds = new[] { "pkg-a" } });
+            usage.RecordContentStarted(_catalog.GetAllContent().Single());
+            usage.RecordContentEnded("a1", 60, true);
+
+            // ForcedLogoutAsync (ShellViewModel.8) with "delete offline packages" ticked, in its order.
+            var packageIds = (await manager.GetImportedContentAsync()).Select(i => i.PackageId).Distinct().ToList();
+            await manager.DeletePackagesAsync(packageIds, new Recorder());
+            credential.Clear();
+            licences.ClearLicense();
+            usage.ClearUsageHistory();
+
+            Assert.Empty(await manager.GetImportedContentAsync());
+            Assert.False(Directory.Exists(Path.Combine(_store, "Content", "pkg-a")));
+            Assert.Null(credential.Load());
+            Assert.Equal("Missing", licences.CheckAutoLogin().Status);
+            var report = usage.GetUsageReport();
+            Assert.Equal(("Never Used", 0), (report.UsageStatus, report.ContentUsage.Count));
         }
     }
 }

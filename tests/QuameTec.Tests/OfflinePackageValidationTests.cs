@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text;
+using System.Threading.Tasks;
 using QuameTec.Domain.Entities;
 using QuameTec.Infrastructure.Offline.Security;
 using QuameTec.Infrastructure.Offline.UsbImport;
@@ -8,7 +9,7 @@ using Xunit;
 
 namespace QuameTec.Tests
 {
-    /// <summary>ManifestReader and PackageValidator on a package folder written by the test.</summary>
+    /// <summary>ManifestReader, PackageValidator and UsbDetectionService on package folders written by the test.</summary>
     public class OfflinePackageValidationTests : IDisposable
     {
         private const string ManifestJson =
@@ -111,6 +112,22 @@ namespace QuameTec.Tests
 
             manifest.Files = new OfflineManifestEntry[0];
             Assert.False(_validator.VerifyContentFileHashes(_root, manifest).IsValid);
+        }
+
+        [Fact]
+        public async Task UsbScanFindsThePackageFolderAndRefusesItUnsigned()
+        {
+            // A drive's QuameTecOffline folder (with manifest.json) two levels down; one without a manifest is no package.
+            var package = Path.Combine(_root, "usb", "E", "QuameTecOffline");
+            Directory.CreateDirectory(package);
+            File.WriteAllText(Path.Combine(package, "manifest.json"), ManifestJson);
+            Directory.CreateDirectory(Path.Combine(_root, "usb", "F", "QuameTecOffline"));
+
+            var found = Assert.Single(await new UsbDetectionService(_validator).InspectFolderAsync(Path.Combine(_root, "usb")));
+            Assert.Equal(package, found.RootPath);
+            Assert.False(found.IsSignatureVerified);
+            Assert.False(found.IsManifestReadable);
+            Assert.Contains("manifest.sig not found", found.StatusMessage);
         }
     }
 }

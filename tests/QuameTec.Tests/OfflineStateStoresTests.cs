@@ -3,12 +3,12 @@ using System.IO;
 using QuameTec.Application.DTOs;
 using QuameTec.Application.Interfaces;
 using QuameTec.Infrastructure.Offline.License;
-using QuameTec.Infrastructure.Session;
 using Xunit;
 
 namespace QuameTec.Tests
 {
-    /// <summary>FileOfflineCredentialStore and LicenseSyncStateStore on files in a temp folder, as ServiceRegistry creates them.</summary>
+    /// <summary>LicenseSyncStateStore on a file in a temp folder, as ServiceRegistry creates it. (FileOfflineCredentialStore stores
+    /// exactly as FileUserSessionStore does: FileUserSessionStoreTests covers that round trip.)</summary>
     public class OfflineStateStoresTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "qt-stores-" + Guid.NewGuid().ToString("N"));
@@ -16,27 +16,6 @@ namespace QuameTec.Tests
         public void Dispose()
         {
             if (Directory.Exists(_folder)) Directory.Delete(_folder, true);
-        }
-
-        [Fact]
-        public void OfflineCredentialRoundTripsWithServerTimeAndCorruptFileLoadsAsNull()
-        {
-            var path = Path.Combine(_folder, "App_Data", "offline-session.json");
-            IOfflineCredentialStore store = new FileOfflineCredentialStore(path);
-            var serverTime = new DateTime(2026, 2, 3, 4, 5, 6, DateTimeKind.Utc);
-
-            store.Save(new AuthResultDto { IsSuccess = true, AccessToken = "tok", Session = new AuthSessionDto { UserId = "7", MobileNumber = "9876543210" } }, serverTime);
-            var loaded = store.Load();
-            Assert.Equal("tok", loaded.AccessToken);
-            Assert.Equal("9876543210", loaded.Session.MobileNumber);
-            Assert.Equal(serverTime.ToString("o"), loaded.ServerTimeUtc);
-            Assert.False(string.IsNullOrEmpty(loaded.SavedAtUtc));
-
-            store.Clear();
-            Assert.Null(store.Load());
-
-            File.WriteAllText(path, "{ \"success\": tr");
-            Assert.Null(store.Load());
         }
 
         [Fact]
