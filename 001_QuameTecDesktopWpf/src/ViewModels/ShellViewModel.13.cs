@@ -182,6 +182,12 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 VideoSourceRequested?.Invoke(this, null);
                 VideoStatusMessage = "No video URL available for this exercise.";
             }
+            else if (!EnsureOnlineWatermarkAvailableOrBlock())
+            {
+                CurrentVideoSource = null;
+                VideoSourceRequested?.Invoke(this, null);
+                VideoStatusMessage = "Playback blocked - no mobile number available to watermark this video.";
+            }
             else if (Uri.TryCreate(lesson.VideoUrl, UriKind.Absolute, out var uri))
             {
                 CurrentVideoSource = uri;
