@@ -235,10 +235,13 @@ public sealed partial class ShellViewModel : BaseViewModel
         _ = LoadChaptersForQuizAsync(subject.SubjectId, subject.SubjectName);
     }
 
+    private int _quizChapterLoadVersion;
+
     private async Task LoadChaptersForQuizAsync(string subjectId, string? subjectName = null)
     {
         try
         {
+            var loadVersion = ++_quizChapterLoadVersion;
             // The subject id must parse as a positive integer before any request is made.
             if (string.IsNullOrWhiteSpace(subjectId) || !int.TryParse(subjectId, out var subjectIdInt) || subjectIdInt <= 0)
             {
@@ -259,6 +262,9 @@ public sealed partial class ShellViewModel : BaseViewModel
                 // chapter list.
                 Debug.WriteLine("[AiQuiz] LoadChapters error: " + ex.Message);
             }
+
+            if (loadVersion != _quizChapterLoadVersion)
+                return;
 
             if (chapters is null || chapters.Count == 0)
             {
@@ -788,6 +794,12 @@ public sealed partial class ShellViewModel : BaseViewModel
             else
             {
                 submitResult = new AiQuizSubmitResultDto { Success = true, Message = "Quiz completed!" };
+            }
+
+            if (submitResult?.Success != true)
+            {
+                QuizScreenStatusMessage = "Unable to submit quiz. Please try again.";
+                return;
             }
 
             var correctCount = QuizQuestions.Count(q =>
