@@ -387,7 +387,13 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     return;
                 }
 
-                var children = await _generalApiClient.GetChildrenProfilesAsync();
+                Exception childrenError = null;
+                var children = await CaptureErrorAsync(() => _generalApiClient.GetChildrenProfilesAsync(), ex => childrenError = ex);
+                if (childrenError != null)
+                {
+                    System.Windows.MessageBox.Show($"Could not load child profiles: {childrenError.Message}", "Switch Profile", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+                    return;
+                }
                 // An empty or null children list ends the command without changing the session.
                 if (children == null || children.Count == 0)
                 {
@@ -416,7 +422,8 @@ namespace QuameTec.Desktop.Wpf.ViewModels
 
                     // Resolve IDs from catalog IDs or names into full DTOs
                     updatedProfile.SelectedStandard = Standards.FirstOrDefault(x => x.Id == updatedProfile.SelectedStandardId || x.Name == updatedProfile.SelectedStandardId)
-                        ?? new LookupItemDto { Id = updatedProfile.SelectedStandardId, Name = updatedProfile.SelectedStandardName ?? updatedProfile.SelectedStandardId ?? "Standard" };
+                        ?? new LookupItemDto { Id = updatedProfile.SelectedStandardId, Name = (selected.Standard == null ? updatedProfile.SelectedStandardName : null) ?? updatedProfile.SelectedStandardId ?? "Standard" };
+                    updatedProfile.SelectedStandardName = updatedProfile.SelectedStandard.Name ?? updatedProfile.SelectedStandard.Id;
 
                     updatedProfile.SelectedMedium = Mediums.FirstOrDefault(x => x.Id == updatedProfile.SelectedMediumId || x.Name == updatedProfile.SelectedMediumId)
                         ?? new LookupItemDto { Id = updatedProfile.SelectedMediumId, Name = updatedProfile.SelectedMediumName ?? updatedProfile.SelectedMediumId ?? "Medium" };
@@ -437,6 +444,8 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     ResetQuizState();
                     _relearnStatusMessage = string.Empty;
                     ReplaceItems(RelearnSubjects, new RelearnSubjectCardViewModel[0]);
+
+                    _dashboardLoadAttempted = false;
 
                     // Reload critical data
                     await LoadLearnSubjectsAsync(suppressErrors: true);
@@ -852,5 +861,18 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         }
 
         public event EventHandler<Uri> VideoSourceRequested;
+
+        private static async Task<T> CaptureErrorAsync<T>(Func<Task<T>> action, Action<Exception> onError)
+        {
+            try
+            {
+                return await action();
+            }
+            catch (Exception ex)
+            {
+                onError(ex);
+                return default(T);
+            }
+        }
     }
 }
