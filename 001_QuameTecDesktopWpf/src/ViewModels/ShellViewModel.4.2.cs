@@ -133,9 +133,8 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             CurrentVideoSource = null;
             VideoSourceRequested?.Invoke(this, null);
             RaiseLearningCollectionStates();
-            // This is fire-and-forget, and the load method catches its own errors. A slow response
-            // for an earlier subject can still overwrite the chapters if subjects are switched
-            // quickly.
+            // This is fire-and-forget, and the load method catches its own errors. Only the latest
+            // request updates the chapters, so a slow response for an earlier subject is ignored.
             _ = LoadChaptersForSubjectAsync(subject.SubjectId);
         }
 
@@ -160,13 +159,17 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             _ = LoadTestsForChapterAsync(chapter.ChapterId);
         }
 
+        private int _chapterLoadVersion;
+
         private async Task LoadChaptersForSubjectAsync(string subjectId)
         {
+            var requestVersion = ++_chapterLoadVersion;
             try
             {
                 var response = await _contentApiClient
                     .GetChaptersAsync(subjectId)
                     .ConfigureAwait(true);
+                if (requestVersion != _chapterLoadVersion) return;
                 var chapters = response?.Chapters;
 
                 if (chapters == null || chapters.Count == 0)
@@ -235,6 +238,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             }
             catch (Exception ex)
             {
+                if (requestVersion != _chapterLoadVersion) return;
                 Chapters.Clear();
                 ResetChapterSummary();
                 IsChapterError = true;
