@@ -724,6 +724,12 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                         Answers = answers
                     };
                     submitResult = await _aiQuizApiClient.SubmitQuizAsync(submitRequest);
+                    if (submitResult is null || !submitResult.Success)
+                    {
+                        Debug.WriteLine($"[AiQuiz] SubmitQuiz failed: {submitResult?.Message ?? "no message"}");
+                        QuizScreenStatusMessage = "Submit failed. Please try again.";
+                        return;
+                    }
                 }
                 else
                 {
