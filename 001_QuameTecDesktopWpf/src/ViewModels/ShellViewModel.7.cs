@@ -416,7 +416,6 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 // Marks the request as sent and starts the cooldown before another submit.
                 _hasSubmittedInstallRequestOnce = true;
                 StartInstallRequestCooldown();
-                await Task.Delay(50000).ConfigureAwait(true);
 
                 MessageBox.Show(
                     "Installation request sent successfully!",
