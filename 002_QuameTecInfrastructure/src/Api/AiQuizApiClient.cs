@@ -230,10 +230,11 @@ namespace QuameTec.Infrastructure.Api
                 }
                 if (!response.IsSuccessStatusCode) return new List<SubjectDto>();
 
-                // A top-level array is not wrapped here as it is in FetchListAsync, so "$root"
-                // never matches. A bare array body is only accepted when "data" is absent, because
-                // ExtractAnyArray(null) returns null.
-                var root = serializer.DeserializeObject(json) as Dictionary<string, object> ?? new Dictionary<string, object>();
+                // A bare array body is wrapped under the synthetic key "$root", as in
+                // FetchListAsync, so the lookup chain below can find it.
+                var parsed = serializer.DeserializeObject(json);
+                var root = parsed as Dictionary<string, object> ?? new Dictionary<string, object>();
+                if (parsed is object[]) root.Add("$root", parsed);
                 root.TryGetValue("data", out var data);
                 // The search order decides which array wins when several exist. First come known
                 // keys under "data", or "data" itself when it is an array, then known keys at the
