@@ -900,7 +900,7 @@ namespace QuameTec.Infrastructure.Api
         private static AuthResultDto ParseSwitchProfileResult(string json, AuthResultDto existingSession, string requestedProfileId)
         {
             var root = ParseRoot(json);
-            var result = new AuthResultDto();
+            var result = new AuthResultDto { IsSuccess = true };
 
             if (root.TryGetValue("success", out var successValue) && successValue != null)
             {
