@@ -23,16 +23,23 @@ namespace QuameTec.Infrastructure.Network
     /// is honoured through an HTTP CONNECT tunnel, and chunked as well as
     /// gzip/deflate-encoded responses are decoded.
     ///
-    /// The server certificate is not validated.
+    /// The server certificate chain is checked against the system trust store
+    /// and the request host name.
     /// </summary>
     public sealed class ManagedTlsHttpHandler : HttpMessageHandler
     {
         private static readonly Encoding Latin1 = Encoding.GetEncoding("ISO-8859-1");
 
+        private static readonly AsyncLocal<CancellationToken> CallToken = new AsyncLocal<CancellationToken>();
+
         protected override Task<HttpResponseMessage> SendAsync(
             HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            return Task.Run(() => SendCore(request), cancellationToken);
+            return Task.Run(() =>
+            {
+                CallToken.Value = cancellationToken;
+                return SendCore(request);
+            }, cancellationToken);
         }
 
         private HttpResponseMessage SendCore(HttpRequestMessage request)
@@ -48,6 +55,7 @@ namespace QuameTec.Infrastructure.Network
             byte[] requestBytes = BuildRequestBytes(request, host);
 
             using (var tcp = new TcpClient())
+            using (CallToken.Value.Register(() => tcp.Dispose()))
             {
                 Uri proxy = ResolveSystemProxy(request.RequestUri);
                 if (proxy != null)
@@ -296,7 +304,7 @@ namespace QuameTec.Infrastructure.Network
 
         /// <summary>
         /// BouncyCastle TLS 1.2 client that sends the target host name as SNI
-        /// and accepts any server certificate.
+        /// and checks the server certificate against the system trust store and host name.
         /// </summary>
         private sealed class AcceptAllTlsClient : DefaultTlsClient
         {
@@ -326,13 +334,56 @@ namespace QuameTec.Infrastructure.Network
 
             public override TlsAuthentication GetAuthentication()
             {
-                return new AcceptAllAuthentication();
+                return new AcceptAllAuthentication { ServerName = _serverName };
             }
 
             private sealed class AcceptAllAuthentication : TlsAuthentication
             {
+                internal string ServerName;
+
                 public void NotifyServerCertificate(TlsServerCertificate serverCertificate)
                 {
+                    var certs = serverCertificate?.Certificate;
+                    if (certs == null || certs.IsEmpty)
+                        throw new TlsFatalAlert(AlertDescription.bad_certificate);
+
+                    byte[] leafBytes = certs.GetCertificateAt(0).GetEncoded();
+                    using (var leaf = new System.Security.Cryptography.X509Certificates.X509Certificate2(leafBytes))
+                    using (var chain = new System.Security.Cryptography.X509Certificates.X509Chain())
+                    {
+                        chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+                        for (int i = 1; i < certs.Length; i++)
+                        {
+                            chain.ChainPolicy.ExtraStore.Add(
+                                new System.Security.Cryptography.X509Certificates.X509Certificate2(certs.GetCertificateAt(i).GetEncoded()));
+                        }
+                        if (!chain.Build(leaf))
+                            throw new TlsFatalAlert(AlertDescription.bad_certificate);
+                    }
+
+                    if (!MatchesHost(leafBytes, ServerName))
+                        throw new TlsFatalAlert(AlertDescription.certificate_unknown);
+                }
+
+                private static bool MatchesHost(byte[] encoded, string host)
+                {
+                    var cert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(encoded);
+                    var names = cert.GetSubjectAlternativeNames();
+                    if (names == null || string.IsNullOrEmpty(host)) return false;
+                    foreach (var entry in names)
+                    {
+                        int type = Convert.ToInt32(entry[0]);
+                        string name = entry[1] as string;
+                        if (name == null || (type != 2 && type != 7)) continue;
+                        if (string.Equals(name, host, StringComparison.OrdinalIgnoreCase)) return true;
+                        if (type == 2 && name.StartsWith("*.", StringComparison.Ordinal))
+                        {
+                            int dot = host.IndexOf('.');
+                            if (dot > 0 && string.Equals(name.Substring(1), host.Substring(dot), StringComparison.OrdinalIgnoreCase))
+                                return true;
+                        }
+                    }
+                    return false;
                 }
 
                 public TlsCredentials GetClientCredentials(CertificateRequest certificateRequest)
