@@ -94,7 +94,7 @@ namespace QuameTec.Infrastructure.Offline.Providers
             LanServerConfigurationDto config = _lanConfigurationService.GetConfiguration();
             string sharedFolderPath = config != null ? config.SharedFolderPath : null;
 
-            if (string.IsNullOrWhiteSpace(sharedFolderPath) || !Directory.Exists(sharedFolderPath))
+            if (string.IsNullOrWhiteSpace(sharedFolderPath))
             {
                 return results;
             }
@@ -104,6 +104,11 @@ namespace QuameTec.Infrastructure.Offline.Providers
                 EnsureConnected(config);
             }
             catch (Exception)
+            {
+                return results;
+            }
+
+            if (!Directory.Exists(sharedFolderPath))
             {
                 return results;
             }
