@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Net;
+using System.Security.AccessControl;
+using System.Security.Principal;
+using System.Text;
 using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using QuameTec.Application.DTOs;
@@ -435,9 +438,14 @@ namespace QuameTec.Infrastructure.Offline.Providers
                 string filePath = Path.Combine(metadataDir, packageId + ".devkeys.json");
                 if (!IsInsideFolder(metadataDir, filePath)) return;
 
+                FileSecurity security = new FileSecurity();
+                security.SetAccessRuleProtection(true, false);
+                security.AddAccessRule(new FileSystemAccessRule(WindowsIdentity.GetCurrent().User, FileSystemRights.FullControl, AccessControlType.Allow));
+
                 Dictionary<string, object> existingKeys = null;
                 if (File.Exists(filePath))
                 {
+                    File.SetAccessControl(filePath, security);
                     JavaScriptSerializer reader = new JavaScriptSerializer();
                     Dictionary<string, object> existing = reader.Deserialize<Dictionary<string, object>>(File.ReadAllText(filePath));
                     if (existing != null && existing.ContainsKey("Keys"))
@@ -455,7 +463,11 @@ namespace QuameTec.Infrastructure.Offline.Providers
                     { "Keys", existingKeys }
                 };
                 JavaScriptSerializer writer = new JavaScriptSerializer();
-                File.WriteAllText(filePath, writer.Serialize(wrapper));
+                byte[] bytes = new UTF8Encoding(false).GetBytes(writer.Serialize(wrapper));
+                using (FileStream stream = new FileStream(filePath, FileMode.Create, FileSystemRights.Write, FileShare.None, 4096, FileOptions.None, security))
+                {
+                    stream.Write(bytes, 0, bytes.Length);
+                }
             }
             catch (Exception)
             {
