@@ -36,9 +36,14 @@ namespace QuameTec.Infrastructure.Offline.Storage
                 };
             }
 
-            // Trailing separators are removed so the pointer stores one form. "D:\" becomes "D:",
-            // which is drive-relative.
+            // Trailing separators are removed so the pointer stores one form. A drive root such
+            // as "D:\" keeps its separator, since "D:" alone would be drive-relative.
             var normalised = folderPath.TrimEnd('\\', '/');
+            var root = Path.GetPathRoot(folderPath);
+            if (!string.IsNullOrEmpty(root) && normalised.Length < root.Length)
+            {
+                normalised = root;
+            }
 
             // The probe creates the folder even if it then turns out not to be writable.
             var result = ProbeWritability(normalised);
