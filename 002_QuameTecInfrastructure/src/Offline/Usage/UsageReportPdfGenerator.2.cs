@@ -226,7 +226,13 @@ namespace QuameTec.Infrastructure.Offline.Usage
                 using (var stream = asm.GetManifestResourceStream(
                     "QuameTec.Infrastructure.Offline.Usage.Assets.usage_report_logo.png"))
                 {
-                    return stream != null ? XImage.FromStream(stream) : null;
+                    if (stream == null) return null;
+                    // The image reads its data when the document is saved, so it is given its
+                    // own copy that outlives the resource stream.
+                    var ms = new MemoryStream();
+                    stream.CopyTo(ms);
+                    ms.Position = 0;
+                    return XImage.FromStream(ms);
                 }
             }
             catch (Exception)
@@ -421,7 +427,7 @@ namespace QuameTec.Infrastructure.Offline.Usage
         }
 
         /// <summary>
-        /// Renders a single Devanagari line to a transparent PNG using GDI
+        /// Renders a single Devanagari line to a white-background PNG using GDI
         /// TextRenderer, truncating with "..." when it does not fit.
         /// The backing stream is added to imageStreams; the caller disposes it.
         /// </summary>
@@ -485,9 +491,9 @@ namespace QuameTec.Infrastructure.Offline.Usage
                         bmp.SetResolution(DevanagariRasterDpi, DevanagariRasterDpi);
                         using (var gdg = Graphics.FromImage(bmp))
                         {
-                            gdg.Clear(Color.Transparent);
+                            gdg.Clear(Color.White);
                             System.Windows.Forms.TextRenderer.DrawText(
-                                gdg, displayText, font, new Point(0, 0), Color.Black, Color.Transparent, flags);
+                                gdg, displayText, font, new Point(0, 0), Color.Black, Color.White, flags);
                         }
 
                         // The stream is left open because XImage reads from it later, when the
