@@ -183,7 +183,7 @@ namespace QuameTec.Infrastructure.Offline.Usage
                 y += LineHeight * 0.6;
 
                 // A null status draws no value text and takes the gray fallback colour.
-                string statusValue = report.UsageStatus;
+                string statusValue = report.UsageStatus ?? string.Empty;
                 XColor statusColor = StatusBrushColor(statusValue);
                 string statusLabel = "Usage Summary : ";
                 gfx.DrawString(statusLabel, statusFont, XBrushes.Black,
@@ -271,7 +271,13 @@ namespace QuameTec.Infrastructure.Offline.Usage
                 {
                     // A missing resource gives null, so the report is drawn without a logo rather
                     // than failing.
-                    return stream != null ? XImage.FromStream(stream) : null;
+                    if (stream == null) return null;
+                    // The image keeps reading its source after creation, so it gets its own
+                    // in-memory copy that outlives the resource stream.
+                    var buffer = new MemoryStream();
+                    stream.CopyTo(buffer);
+                    buffer.Position = 0;
+                    return XImage.FromStream(buffer);
                 }
             }
             catch (Exception)
