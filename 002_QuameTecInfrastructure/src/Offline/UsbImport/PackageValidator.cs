@@ -73,15 +73,22 @@ namespace QuameTec.Infrastructure.Offline.UsbImport
             }
 
             OfflineManifest manifest;
+            string verifiedManifestPath = null;
             try
             {
-                // The manifest is read again from disk after verification; the verified byte array
-                // is not reused.
-                manifest = _manifestReader.ReadManifest(manifestPath);
+                // The manifest is parsed from a private copy of the verified byte array, not read
+                // again from the package.
+                verifiedManifestPath = Path.GetTempFileName();
+                File.WriteAllBytes(verifiedManifestPath, manifestBytes);
+                manifest = _manifestReader.ReadManifest(verifiedManifestPath);
             }
             catch (Exception ex)
             {
                 return Fail("Manifest signature verified, but the manifest could not be parsed: " + ex.Message);
+            }
+            finally
+            {
+                if (verifiedManifestPath != null) File.Delete(verifiedManifestPath);
             }
 
             PackageValidationResultDto result = new PackageValidationResultDto();
