@@ -323,9 +323,16 @@ namespace QuameTec.Infrastructure.Proxy
                     return (int)resp.StatusCode < 500;
                 }
             }
+            catch (WebException ex)
+            {
+                // Connection refused / timeout give no response; an error status still has one.
+                HttpWebResponse errResp = ex.Response as HttpWebResponse;
+                if (errResp == null) return false;
+                using (errResp) return (int)errResp.StatusCode < 500;
+            }
             catch
             {
-                // Connection refused / timeout / error status — proxy not ready
+                // Any other failure — proxy not ready
                 return false;
             }
         }
