@@ -678,7 +678,8 @@ public sealed partial class ShellViewModel : BaseViewModel
         VideoSourceRequested?.Invoke(this, null);
         RaiseLearningCollectionStates();
 
-        // This is fire-and-forget; the method handles its own errors.
+        // This is fire-and-forget; the method handles its own errors. Only the latest request
+        // updates the chapters, so a slow response for an earlier subject is ignored.
         LoadChaptersForSubjectAsync(subject.SubjectId);
     }
 
@@ -704,11 +705,15 @@ public sealed partial class ShellViewModel : BaseViewModel
         LoadTestsForChapterAsync(chapter.ChapterId);
     }
 
+    private int _chapterLoadVersion;
+
     private async Task LoadChaptersForSubjectAsync(string subjectId)
     {
+        var requestVersion = ++_chapterLoadVersion;
         try
         {
             var response = await _contentApiClient.GetChaptersAsync(subjectId);
+            if (requestVersion != _chapterLoadVersion) return;
             var chapters = response?.Chapters;
             if (chapters is null || chapters.Count == 0)
             {
@@ -779,6 +784,7 @@ public sealed partial class ShellViewModel : BaseViewModel
         }
         catch (Exception ex)
         {
+            if (requestVersion != _chapterLoadVersion) return;
             Chapters.Clear();
             ResetChapterSummary();
             IsChapterError = true;
