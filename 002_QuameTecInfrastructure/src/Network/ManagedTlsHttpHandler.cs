@@ -13,7 +13,8 @@ using Org.BouncyCastle.Tls.Crypto.Impl.BC;
 namespace QuameTec.Infrastructure.Network
 {
     /// <summary>
-    /// Sends HTTPS requests over a BouncyCastle TLS connection instead of SChannel.
+    /// Sends HTTPS requests over a BouncyCastle TLS connection instead of SChannel. The server
+    /// certificate chain is checked against the system trust store and the request host name.
     /// </summary>
     public sealed class ManagedTlsHttpHandler : HttpMessageHandler
     {
@@ -21,10 +22,10 @@ namespace QuameTec.Infrastructure.Network
 
         protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
         {
-            return Task.Run(() => SendCore(request), cancellationToken);
+            return Task.Run(() => SendCore(request, cancellationToken), cancellationToken);
         }
 
-        private HttpResponseMessage SendCore(HttpRequestMessage request)
+        private HttpResponseMessage SendCore(HttpRequestMessage request, CancellationToken cancellationToken)
         {
             if (request.RequestUri.Scheme != Uri.UriSchemeHttps)
                 throw new NotSupportedException("ManagedTlsHttpHandler only supports https:// requests.");
@@ -34,6 +35,7 @@ namespace QuameTec.Infrastructure.Network
             byte[] requestBytes = BuildRequestBytes(request, host);
 
             using (var tcp = new TcpClient())
+            using (cancellationToken.Register(() => tcp.Dispose()))
             {
                 var proxyUri = ResolveSystemProxy(request.RequestUri);
                 if (proxyUri != null)
@@ -298,13 +300,56 @@ namespace QuameTec.Infrastructure.Network
 
             public override TlsAuthentication GetAuthentication()
             {
-                return new AcceptAllAuthentication();
+                return new AcceptAllAuthentication { ServerName = _serverName };
             }
 
             private sealed class AcceptAllAuthentication : TlsAuthentication
             {
+                internal string ServerName;
+
                 public void NotifyServerCertificate(TlsServerCertificate serverCertificate)
                 {
+                    var certs = serverCertificate?.Certificate;
+                    if (certs == null || certs.IsEmpty)
+                        throw new TlsFatalAlert(AlertDescription.bad_certificate);
+
+                    byte[] leafBytes = certs.GetCertificateAt(0).GetEncoded();
+                    using (var leaf = new System.Security.Cryptography.X509Certificates.X509Certificate2(leafBytes))
+                    using (var chain = new System.Security.Cryptography.X509Certificates.X509Chain())
+                    {
+                        chain.ChainPolicy.RevocationMode = System.Security.Cryptography.X509Certificates.X509RevocationMode.NoCheck;
+                        for (int i = 1; i < certs.Length; i++)
+                        {
+                            chain.ChainPolicy.ExtraStore.Add(
+                                new System.Security.Cryptography.X509Certificates.X509Certificate2(certs.GetCertificateAt(i).GetEncoded()));
+                        }
+                        if (!chain.Build(leaf))
+                            throw new TlsFatalAlert(AlertDescription.bad_certificate);
+                    }
+
+                    if (!MatchesHost(leafBytes, ServerName))
+                        throw new TlsFatalAlert(AlertDescription.certificate_unknown);
+                }
+
+                private static bool MatchesHost(byte[] encoded, string host)
+                {
+                    var cert = new Org.BouncyCastle.X509.X509CertificateParser().ReadCertificate(encoded);
+                    var names = cert.GetSubjectAlternativeNames();
+                    if (names == null || string.IsNullOrEmpty(host)) return false;
+                    foreach (var entry in names)
+                    {
+                        int type = Convert.ToInt32(entry[0]);
+                        string name = entry[1] as string;
+                        if (name == null || (type != 2 && type != 7)) continue;
+                        if (string.Equals(name, host, StringComparison.OrdinalIgnoreCase)) return true;
+                        if (type == 2 && name.StartsWith("*.", StringComparison.Ordinal))
+                        {
+                            int dot = host.IndexOf('.');
+                            if (dot > 0 && string.Equals(name.Substring(1), host.Substring(dot), StringComparison.OrdinalIgnoreCase))
+                                return true;
+                        }
+                    }
+                    return false;
                 }
 
                 public TlsCredentials GetClientCredentials(CertificateRequest certificateRequest)
