@@ -549,7 +549,7 @@ namespace QuameTec.Infrastructure.Offline.Usage
         }
 
         /// <summary>
-        /// Renders a single-line Devanagari string into a tightly-cropped transparent
+        /// Renders a single-line Devanagari string into a tightly-cropped white-background
         /// PNG via TextRenderer (which uses GDI's text shaper). The returned stream is
         /// kept alive by the caller until the PDF has been saved.
         /// </summary>
@@ -610,9 +610,9 @@ namespace QuameTec.Infrastructure.Offline.Usage
                         bmp.SetResolution(DevanagariRasterDpi, DevanagariRasterDpi);
                         using (var g = Graphics.FromImage(bmp))
                         {
-                            g.Clear(System.Drawing.Color.Transparent);
+                            g.Clear(System.Drawing.Color.White);
                             TextRenderer.DrawText(g, clipped, gdiFont, new Point(0, 0),
-                                System.Drawing.Color.Black, System.Drawing.Color.Transparent, tf);
+                                System.Drawing.Color.Black, System.Drawing.Color.White, tf);
                         }
 
                         var stream = new MemoryStream();
