@@ -362,5 +362,26 @@ namespace QuameTec.Tests
             Assert.False((await fieldInstall.FetchLicenseAsync(submitted.RequestCode)).IsSuccess);
             Assert.False((await fieldInstall.ReportInstallationCompleteAsync(submitted.RequestCode, "1.0.0")).IsSuccess);
         }
+
+        /// <summary>The managed TLS bridge (UseManagedTlsBridge) against a server that takes the connection and never answers.</summary>
+        [Fact]
+        public async Task ManagedTlsBridgeEndsAStalledCallAtTheClientTimeout()
+        {
+            var stalled = new TcpListener(IPAddress.Loopback, 0);
+            stalled.Start();
+            try
+            {
+                using (var http = new HttpClient(new QuameTec.Infrastructure.Network.ManagedTlsHttpHandler()) { Timeout = TimeSpan.FromSeconds(1) })
+                {
+                    var call = http.GetAsync("https://127.0.0.1:" + ((IPEndPoint)stalled.LocalEndpoint).Port + "/");
+                    Assert.Same(call, await Task.WhenAny(call, Task.Delay(TimeSpan.FromSeconds(20))));
+                    await Assert.ThrowsAnyAsync<Exception>(() => call);
+                }
+            }
+            finally
+            {
+                stalled.Stop();
+            }
+        }
     }
 }
