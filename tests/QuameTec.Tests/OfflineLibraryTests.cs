@@ -71,7 +71,7 @@ namespace QuameTec.Tests
             return plain;
         }
 
-        /// <summary>What PlayOfflineContent (ShellViewModel.11) hands the player: the provider's stream, decrypted with the item's key.</summary>
+        /// <summary>What PlayOfflineContent (ShellViewModel.OfflinePlaybackAndLearn) hands the player: the provider's stream, decrypted with the item's key.</summary>
         private byte[] Play(IContentProvider provider, OfflineContentItemDto item)
         {
             Assert.True(provider.TryGetContentKey(item, out var key));
@@ -147,7 +147,7 @@ namespace QuameTec.Tests
             Register("pkg-b", "Science", "b1");
             var items = _catalog.GetAllContent();
 
-            // What the view model does at start and around each offline play (ShellViewModel.2 / .11).
+            // What the view model does at start and around each offline play (ShellViewModel.Constructor / .OfflinePlaybackAndLearn).
             usage.RecordAppLaunch();
             usage.RecordContentStarted(items.Single(i => i.FileId == "a1"));
             usage.RecordContentEnded("a1", 120, true);
@@ -248,7 +248,7 @@ namespace QuameTec.Tests
             usage.RecordContentStarted(_catalog.GetAllContent().Single());
             usage.RecordContentEnded("a1", 60, true);
 
-            // ForcedLogoutAsync (ShellViewModel.8) with "delete offline packages" ticked, in its order.
+            // ForcedLogoutAsync (ShellViewModel.OfflineLibraryAndImport) with "delete offline packages" ticked, in its order.
             var packageIds = (await manager.GetImportedContentAsync()).Select(i => i.PackageId).Distinct().ToList();
             await manager.DeletePackagesAsync(packageIds, new Recorder());
             credential.Clear();
