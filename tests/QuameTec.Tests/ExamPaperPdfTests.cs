@@ -9,7 +9,7 @@ using Xunit;
 namespace QuameTec.Tests
 {
     /// <summary>
-    /// Exam papers (job 10): ShellWindow loads the downloaded bytes with PdfDocument.Load and PdfRenderer draws each page
+    /// Exam papers: ShellWindow loads the downloaded bytes with PdfDocument.Load and PdfRenderer draws each page
     /// through PdfDocument.RenderPage (internal, reached by reflection: the WinForms control can't run here).
     /// </summary>
     public class ExamPaperPdfTests

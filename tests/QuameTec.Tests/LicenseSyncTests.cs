@@ -14,7 +14,7 @@ using Xunit;
 namespace QuameTec.Tests
 {
     /// <summary>
-    /// Licence sync and usage upload (job 24): LicenseSyncService wired as ServiceRegistry wires it (FieldInstallApiClient
+    /// Licence sync and usage upload: LicenseSyncService wired as ServiceRegistry wires it (FieldInstallApiClient
     /// sets the base address of the shared field-install HttpClient that LicenseSyncApiClient uses) against
     /// stubs/ApiServer on 127.0.0.1, which never approves a request and so refuses every licence call. Submitting the
     /// request is OnlineApiTests' field-install test.

@@ -11,7 +11,7 @@ using Xunit;
 namespace QuameTec.Tests
 {
     /// <summary>
-    /// The licence behind offline login (job 19): KeyManager, LicenseManager and DevLicenseIssuer as ServiceRegistry wires
+    /// The licence behind offline login: KeyManager, LicenseManager and DevLicenseIssuer as ServiceRegistry wires
     /// them, on device.key / device.lic in a temp folder (their file-path constructors are internal, reached by reflection).
     /// </summary>
     public sealed class OfflineLicenceTests : IDisposable

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace QuameTec.Tests
 {
-    /// <summary>The video engine's start-up arguments (job 31), as VlcPlayerHost.CreateEngine asks for them per hardware profile and vout.</summary>
+    /// <summary>The video engine's start-up arguments, as VlcPlayerHost.CreateEngine asks for them per hardware profile and vout.</summary>
     public class VlcStartupArgsTests
     {
         [Fact]
