@@ -182,8 +182,7 @@ public sealed class ServiceRegistry
 
         // License sync shares the field-install HTTP client, not the main API client.
         ILicenseSyncApiClient licenseSyncApiClient = new LicenseSyncApiClient(fieldInstallHttpClient);
-        var licenseSyncStateFilePath = WritableAppDataPath("license-sync-state.json");
-        ILicenseSyncStateStore licenseSyncStateStore = new LicenseSyncStateStore(licenseSyncStateFilePath);
+        ILicenseSyncStateStore licenseSyncStateStore = new LicenseSyncStateStore(WritableAppDataPath("license-sync-state.json"));
         ILicenseSyncService licenseSyncService = new LicenseSyncService(licenseSyncApiClient, licenseSyncStateStore, licenseManager);
 
         IUsageTrackingService usageTrackingService = new UsageTrackingService(offlineCatalogRepository);
@@ -262,7 +261,7 @@ public sealed class ServiceRegistry
             LocalProxyBaseUrl = ReadSetting("LocalProxyBaseUrl", "http://127.0.0.1:4587/api/"),
             SessionFilePath = ReadSetting("SessionFilePath", @"App_Data\session.json"),
             LegacyChaptersEndpoint = ReadSetting("LegacyChaptersEndpoint", "app_api.php/chapters"),
-            TimeoutSeconds = ReadInteger("RequestTimeoutSeconds", 30)
+            TimeoutSeconds = ReadInteger("RequestTimeoutSeconds", ApiConfiguration.DefaultTimeoutSeconds)
         };
     }
 

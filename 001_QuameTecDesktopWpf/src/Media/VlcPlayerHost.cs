@@ -317,8 +317,7 @@ namespace QuameTec.Desktop.Wpf.Media
                 if (!Uri.TryCreate("http://" + url, UriKind.Absolute, out uri)) return;
             }
             if (_disposed) return;
-            var target = uri;
-            var session = new PlaybackSession { OnlineUri = () => target, Source = "online" };
+            var session = new PlaybackSession { OnlineUri = () => uri, Source = "online" };
             EnqueueSession(session, new SwitchRequest { ResolveUri = session.OnlineUri, Tag = session });
         }
 
@@ -399,12 +398,12 @@ namespace QuameTec.Desktop.Wpf.Media
                         if (pool == null) pool = new PlaybackStreamPool(session.StreamFactory, null, 3);
                         PlaybackLoopbackServer server = PlaybackLoopbackServer.Shared;
                         _loopbackServerUsed = true;
-                        var u = server.Publish(pool);
+                        var uri = server.Publish(pool);
                         // Marked only after Publish returns; from then on the server owns the pool
                         // and Dropped must leave it alone.
                         Interlocked.Exchange(ref published, 1);
-                        PairingDiagnosticsLog.Log("VlcPlayerHost.PlayFromStream: playing via loopback " + u.GetLeftPart(UriPartial.Authority) + " (" + session.Source + ")" + (startTimeMs > 0 ? " from " + startTimeMs + " ms" : ""));
-                        return u;
+                        PairingDiagnosticsLog.Log("VlcPlayerHost.PlayFromStream: playing via loopback " + uri.GetLeftPart(UriPartial.Authority) + " (" + session.Source + ")" + (startTimeMs > 0 ? " from " + startTimeMs + " ms" : ""));
+                        return uri;
                     }
                     catch (Exception)
                     {
@@ -587,8 +586,8 @@ namespace QuameTec.Desktop.Wpf.Media
         void LogSummary(PlaybackSession session)
         {
             if (session == null || Interlocked.Exchange(ref session.SummaryLogged, 1) != 0) return;
-            var e = _engine;
-            string vout = e != null ? e.ActiveVoutModule : null;
+            var engine = _engine;
+            string vout = engine != null ? engine.ActiveVoutModule : null;
             PairingDiagnosticsLog.Log("playback-summary profile=" + PlaybackHardwareProfile.Current + " vout=" + (string.IsNullOrEmpty(vout) ? "none" : vout) + " source=" + session.Source + " clickToPlayingMs=" + session.PlayingMs + " clickToFirstPictureMs=" + session.FirstPictureMs + " recoveries=" + session.Recoveries);
         }
 
@@ -643,11 +642,11 @@ namespace QuameTec.Desktop.Wpf.Media
             // Invalidate any start-time seek queued by an earlier switch.
             lock (_seekLock) { _switchGeneration++; _pendingSeekMs = 0; }
 
-            var oldSession = req.Tag as PlaybackSession;
+            var requestSession = req.Tag as PlaybackSession;
             var previousSession = _activeSession;
             // A different session taking over is finished and summarized here; a recovery of the
             // same session keeps it active.
-            if (previousSession != null && !ReferenceEquals(previousSession, oldSession))
+            if (previousSession != null && !ReferenceEquals(previousSession, requestSession))
             {
                 previousSession.Done = true;
                 LogSummary(previousSession);
@@ -657,7 +656,7 @@ namespace QuameTec.Desktop.Wpf.Media
             _isBuffering = false;
             // A stop leaves no active session, so the sampler and vout-error handler stay idle
             // until the next play.
-            _activeSession = req.IsStop ? null : oldSession;
+            _activeSession = req.IsStop ? null : requestSession;
 
             // DIAGNOSTIC ONLY (QUAMETEC_PLAYER_REPRO=nostop): skips Stop() to check whether it is what hangs;
             // the media is disposed directly below.
@@ -673,7 +672,7 @@ namespace QuameTec.Desktop.Wpf.Media
             }
 
             // Replace the dummy-vout probe engine once a recovery is requested for a real session.
-            if (_dummyEngineLive && oldSession != null && oldSession.Recoveries > 0 && !req.IsStop) { _dummyEngineLive = false; RebuildEngine(_vout); }
+            if (_dummyEngineLive && requestSession != null && requestSession.Recoveries > 0 && !req.IsStop) { _dummyEngineLive = false; RebuildEngine(_vout); }
 
             lock (_engineLock) { DisposeMedia(); }
             // After the media is gone: VLC can still read from the loopback until then.
@@ -682,9 +681,9 @@ namespace QuameTec.Desktop.Wpf.Media
 
             if (req.IsStop)
             {
-                if (oldSession != null)
+                if (requestSession != null)
                 {
-                    LogSummary(oldSession);
+                    LogSummary(requestSession);
                     RaiseState(VlcPlayerState.Error);
                     var h = PlaybackFailed;
                     if (h != null) h(PlaybackFailedMessage);
@@ -702,7 +701,7 @@ namespace QuameTec.Desktop.Wpf.Media
                 PairingDiagnosticsLog.Log("VlcPlayerHost: resolving media URI failed: " + ex);
                 // Clears the flag so later samples can trigger another recovery; otherwise the
                 // session would stay blocked for good.
-                if (oldSession != null) oldSession.RecoveryPending = false;
+                if (requestSession != null) requestSession.RecoveryPending = false;
                 RaiseState(VlcPlayerState.Error);
                 return;
             }
@@ -746,7 +745,7 @@ namespace QuameTec.Desktop.Wpf.Media
                     // callback must see the flag down.
                     Interlocked.Exchange(ref _switching, 0); // new media is in; let the timer poll it again
                     engine.Player.Play(media);
-                    if (oldSession != null) oldSession.Started = true;
+                    if (requestSession != null) requestSession.Started = true;
                 }
                 catch (Exception ex)
                 {
@@ -757,7 +756,7 @@ namespace QuameTec.Desktop.Wpf.Media
                 }
             }
             // The recovery pass is over whether or not the new media started.
-            if (oldSession != null) oldSession.RecoveryPending = false;
+            if (requestSession != null) requestSession.RecoveryPending = false;
             if (playFailed)
             {
                 // Don't strand the player in a "playing" label: the old media is gone, the new one never was.

@@ -238,8 +238,7 @@ namespace QuameTec.Desktop.Wpf.Views
 
             // AbsoluteUri is passed for both network and file URIs so the player always gets a
             // fully qualified address.
-            string playArg = uri.AbsoluteUri;   // always use AbsoluteUri — libvlc handles both http and file://
-            _vlc.Play(playArg);
+            _vlc.Play(uri.AbsoluteUri);
         }
 
         private void ResetLessonDisplay(bool offline)
@@ -562,7 +561,7 @@ namespace QuameTec.Desktop.Wpf.Views
         /// Does nothing when there is no player, no view model or no phone number to show. Any
         /// marquee failure is swallowed so playback continues without it.
         /// </summary>
-        private void ApplyWatermarkMarquee(VlcPlayerHost player, int marqueeSize = 28)
+        private void ApplyWatermarkMarquee(VlcPlayerHost player, int marqueeSize = WatermarkSizeWindowed)
         {
             if (player == null) return;
             if (!(DataContext is ShellViewModel viewModel)) return;
@@ -817,8 +816,7 @@ namespace QuameTec.Desktop.Wpf.Views
                     // White is painted first so transparent areas are not saved as transparent
                     // pixels in the PNG.
                     ctx.DrawRectangle(Brushes.White, null, new System.Windows.Rect(0, 0, width, height));
-                    var vb = new VisualBrush(ReportCardContent);
-                    ctx.DrawRectangle(vb, null, new System.Windows.Rect(0, 0, width, height));
+                    ctx.DrawRectangle(new VisualBrush(ReportCardContent), null, new System.Windows.Rect(0, 0, width, height));
                 }
                 rtb.Render(drawingVisual);
 
@@ -862,8 +860,8 @@ namespace QuameTec.Desktop.Wpf.Views
             if (_vtPlayer == null)
             {
                 _vtPanel = new System.Windows.Forms.Panel { BackColor = System.Drawing.Color.Black, Dock = System.Windows.Forms.DockStyle.Fill };
-                var host2 = new WindowsFormsHost { Child = _vtPanel };
-                VtPlayerHost.Child = host2;
+                var host = new WindowsFormsHost { Child = _vtPanel };
+                VtPlayerHost.Child = host;
                 _vtPlayer = new VlcPlayerHost();
                 _vtPlayer.SetHwnd(_vtPanel.Handle);
                 _vtPlayer.StateChanged += OnVtStateChanged;
