@@ -5,7 +5,7 @@ namespace QuameTec.Application.Interfaces
     /// <summary>
     /// Paired-client side of the command channel -  the client's local TCP listener
     /// is how the master pushes Force Disconnect / Master Offline, since the once-
-    /// per-client inbound firewall carve-out (PairingDesignDocument.md Q3) covers
+    /// per-client inbound firewall carve-out covers
     /// the MANIAC host process only, not every connecting client -- each paired
     /// client must open its own dedicated TCP port at pairing time for the master
     /// to connect back to. Supervisory/administrative only, never content delivery.

@@ -5,7 +5,7 @@ namespace QuameTec.Application.Interfaces
 {
     /// <summary>
     /// On launch/login while in paired-client mode, validates the stored session
-    /// with the master first (PairingDesignDocument.md Q6) instead of just reusing it
+    /// with the master first instead of just reusing it
     /// on trust -- reachable: validates without resyncing; master disconnect: keeps
     /// the cached session and points at old/offline content; revoked/invalid:
     /// clears the session and returns to login.

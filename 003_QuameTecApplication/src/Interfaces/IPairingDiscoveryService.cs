@@ -5,9 +5,9 @@ using QuameTec.Application.DTOs;
 namespace QuameTec.Application.Interfaces
 {
     /// <summary>
-    /// Paired-client side of PairingDesignDocument.md steps 2-4: scans only this
+    /// Paired-client side of pairing discovery: scans only this
     /// subnet's own /24 (never the whole network / no background auto-scan --
-    /// explicit operator action only, per Q2) for the master's pairing
+    /// explicit operator action only) for the master's pairing
     /// discovery listener, and requests pairing once there. No challenge code
     /// involved (superseded -- the master is trusted from its visible discovered
     /// name/IP alone).

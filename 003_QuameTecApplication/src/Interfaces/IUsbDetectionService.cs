@@ -18,8 +18,8 @@ namespace QuameTec.Application.Interfaces
         Task<IList<DetectedOfflinePackageDto>> ScanForPackagesAsync(CancellationToken cancellationToken = default);
 
         /// <summary>
-        /// Inspects a user-supplied folder (master mode's Scan Folder action -- see
-        /// PairingDesignDocument.md Q2) as a generic folder tree, no DriveInfo-specific
+        /// Inspects a user-supplied folder (master mode's Scan Folder action)
+        /// as a generic folder tree, no DriveInfo-specific
         /// filtering (that's ScanForPackagesAsync's drive-enumeration concern) -- the
         /// folder itself may be a package root (Path A) or contain packages a level
         /// down (Path B), the same two shapes ScanForPackagesAsync itself supports.
