@@ -6,7 +6,7 @@ public sealed partial class ShellViewModel : BaseViewModel
     /// async void wrappers adapt RelayCommand's Action&lt;object?&gt; to async methods. The
     /// parameter is ignored, and exceptions rethrow on the calling context.
     /// </summary>
-    async void SubmitSignup(object? _) => await PrepareSignupAsync();
+    async void ExecuteShowSignUp(object? _) => await PrepareSignupAsync();
 
     private async void ExecuteRetrySystemCheck(object? _) => await RetrySystemTimeCheckAsync();
 

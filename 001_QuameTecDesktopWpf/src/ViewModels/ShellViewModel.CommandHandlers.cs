@@ -134,7 +134,7 @@ public sealed partial class ShellViewModel : BaseViewModel
     /// <summary>
     /// Executes the manual hierarchy sync async.
     /// </summary>
-    public async void TriggerManualHierarchySyncTrigger(object? _)
+    public async void TriggerManualHierarchySync(object? _)
     {
         await TriggerManualHierarchySyncAsync();
     }

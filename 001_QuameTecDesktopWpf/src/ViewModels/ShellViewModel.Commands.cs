@@ -299,7 +299,7 @@ public sealed partial class ShellViewModel : BaseViewModel
     /// list.
     /// </summary>
     public bool CanShowAllOfflinePackageExpiryToggle =>
-        OfflinePackageExpiryList != null && OfflinePackageExpiryList.Count > 5;
+        OfflinePackageExpiryList != null && OfflinePackageExpiryList.Count > OfflinePackageExpiryCollapsedLimit;
 
     /// <summary>
     /// Reads Count without a null check, so it relies on OfflinePackageExpiryList being set
@@ -325,7 +325,7 @@ public sealed partial class ShellViewModel : BaseViewModel
             // each time it reads the property.
             return _showAllOfflinePackageExpiry
                 ? OfflinePackageExpiryList
-                : OfflinePackageExpiryList.Take(5);
+                : OfflinePackageExpiryList.Take(OfflinePackageExpiryCollapsedLimit);
         }
     }
 

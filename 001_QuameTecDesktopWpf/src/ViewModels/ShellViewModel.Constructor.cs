@@ -32,7 +32,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         private string _deleteConfirmationInputText = string.Empty;
 
         public string AppVersion { get; } = "v" + AppBuildVersion;
-        public string AppBuildDate { get; } = "December 05, 2026";
+        public string AppBuildDate { get; } = Properties.BuildInfo.BuildDate;
 
         public ShellViewModel(
             IAuthApiClient authApiClient,
@@ -427,7 +427,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 ToggleMasterMode();
             }, _ => _masterHostingService != null);
 
-            SyncOfflineHierarchyCommand = new RelayCommand(TriggerManualHierarchySyncTrigger);
+            SyncOfflineHierarchyCommand = new RelayCommand(TriggerManualHierarchySync);
 
             // Pairing request Accept/Reject and paired device management.
             AcceptPairingRequestCommand = new RelayCommand(
@@ -622,7 +622,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 await RemoveManagedDeviceAsync(param as DeviceInfoViewModel);
             });
 
-            ShowSignUpCommand = new RelayCommand(SubmitSignup);
+            ShowSignUpCommand = new RelayCommand(ExecuteShowSignUp);
 
             SubmitLoginCommand = new RelayCommand(ExecuteSubmitLogin);
 

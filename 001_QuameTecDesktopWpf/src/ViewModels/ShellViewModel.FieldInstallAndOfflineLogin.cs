@@ -627,8 +627,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                     if (await TryAutoLoginPairedDeviceAsync().ConfigureAwait(true))
                     {
                         IsDeviceLockedOut = false;
-                        AuthResultDto? credential = _offlineCredentialStore?.Load();
-                        EnterOfflineLibrary(credential);
+                        EnterOfflineLibrary(_offlineCredentialStore?.Load());
                         return;
                     }
                 }

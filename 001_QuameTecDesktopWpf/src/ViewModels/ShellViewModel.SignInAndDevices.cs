@@ -785,7 +785,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             // VerifyAndStoreAsync resets the counter to zero, but the retry path in
             // RemoveDeviceAsync does not, so a chain of retries that keeps hitting the limit stops
             // after the third removal instead of removing devices indefinitely.
-            if (_autoDeviceRemovalAttempts >= 3) return;
+            if (_autoDeviceRemovalAttempts >= MaxAutoDeviceRemovalsPerSignIn) return;
 
             // The current device, devices already being removed and entries without a Jti are
             // never candidates. A device with no parsed last-active time sorts as
@@ -843,9 +843,8 @@ namespace QuameTec.Desktop.Wpf.ViewModels
         }
 
         /// <summary>
-        /// This is async void, so exceptions are not observable by the caller. The medium and
-        /// standard selections are cleared through the backing fields, so their setters do not
-        /// trigger cascading reloads while the lists are emptied.
+        /// The medium and standard selections are cleared through the backing fields, so their
+        /// setters do not trigger cascading reloads while the lists are emptied.
         /// </summary>
         private async Task LoadMediumsAsync()
         {
