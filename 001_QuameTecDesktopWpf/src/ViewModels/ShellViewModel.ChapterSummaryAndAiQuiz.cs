@@ -503,8 +503,7 @@ public sealed partial class ShellViewModel : BaseViewModel
             }
             else
             {
-                var rawMsg = result?.Message;
-                Debug.WriteLine("[AiQuiz] StartQuiz failed: " + (rawMsg ?? "no message"));
+                Debug.WriteLine("[AiQuiz] StartQuiz failed: " + (result?.Message ?? "no message"));
                 QuizApiStatus = "error";
                 QuizChapterSelectionMessage = "Unable to load quiz. Please try again.";
             }
@@ -598,8 +597,7 @@ public sealed partial class ShellViewModel : BaseViewModel
             {
                 // When the API returns no questions, a fixed two-question sample is shown in place
                 // of real questions.
-                var mockVms = BuildMockQuestions();
-                ReplaceItems(QuizQuestions, mockVms);
+                ReplaceItems(QuizQuestions, BuildMockQuestions());
                 QuizCurrentIndex = 0;
                 QuizScreenStatusMessage = "Preview: sample questions (API returned no data)";
                 IsQuizScreenVisible = true;
@@ -809,22 +807,18 @@ public sealed partial class ShellViewModel : BaseViewModel
                 return string.Equals(answer, q.CorrectAnswerId, StringComparison.OrdinalIgnoreCase);
             });
 
-            var score = correctCount.ToString();
-            var total = QuizQuestions.Count.ToString();
+            var total = QuizQuestions.Count;
             // Integer division floors the percentage. For example, 7 correct out of 9 gives 77,
-            // not 77.8. With no questions the result is "0", so there is no division by zero.
-            var pctStr = QuizQuestions.Count > 0 ? (correctCount * 100 / QuizQuestions.Count).ToString() : "0";
-            if (!double.TryParse(pctStr, out var pct)) pct = 0;
-            if (!int.TryParse(score, out var scoreInt)) scoreInt = 0;
-            if (!int.TryParse(total, out var totalInt)) totalInt = QuizQuestions.Count;
-            var wrongInt = totalInt - scoreInt;
+            // not 77.8. With no questions the result is 0, so there is no division by zero.
+            double pct = total > 0 ? correctCount * 100 / total : 0;
+            var wrongCount = total - correctCount;
 
-            QuizResultScoreText = $"{score} / {total}";
+            QuizResultScoreText = $"{correctCount} / {total}";
             QuizResultPercentageText = $"{pct:0}%";
             QuizResultGrade = ComputeGradeBadge(pct);
             QuizResultGradeColor = ComputeGradeColor(pct);
-            QuizRightAnswersText = $"{scoreInt} Right {(scoreInt == 1 ? "Answer" : "Answers")}";
-            QuizWrongAnswersText = $"{wrongInt} Wrong {(wrongInt == 1 ? "Answer" : "Answers")}";
+            QuizRightAnswersText = $"{correctCount} Right {(correctCount == 1 ? "Answer" : "Answers")}";
+            QuizWrongAnswersText = $"{wrongCount} Wrong {(wrongCount == 1 ? "Answer" : "Answers")}";
             // 80 and above is Excellent, 60 to 79 is Good, and anything lower is Needs
             // Improvement.
             QuizResultMessage = pct >= 80d ? "Excellent" : pct >= 60d ? "Good" : "Needs Improvement";

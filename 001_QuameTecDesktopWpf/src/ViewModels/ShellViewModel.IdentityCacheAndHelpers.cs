@@ -618,8 +618,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             stack.Children.Add(btnPanel);
             win.Content = stack;
 
-            bool? result = win.ShowDialog();
-            return result == true ? selected : null;
+            return win.ShowDialog() == true ? selected : null;
         }
 
         private static string BuildProfileOptionText(ProfileListItemDto profile, string currentProfileId)
@@ -633,14 +632,14 @@ namespace QuameTec.Desktop.Wpf.ViewModels
             if (!string.IsNullOrWhiteSpace(medium))
                 label += " - " + medium;
 
-            string isActive = (profile != null &&
+            string currentSuffix = (profile != null &&
                                (string.Equals(profile.ProfileId, currentProfileId, StringComparison.OrdinalIgnoreCase) ||
                                 string.Equals(profile.IsActive, "true", StringComparison.OrdinalIgnoreCase) ||
                                 string.Equals(profile.IsActive, "1", StringComparison.OrdinalIgnoreCase)))
                 ? " (Current)"
                 : string.Empty;
 
-            return name + isActive + "  |  " + label;
+            return name + currentSuffix + "  |  " + label;
         }
 
         private static string GetProfileDisplayName(ProfileListItemDto profile)

@@ -79,7 +79,7 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 RaiseLearningCollectionStates();
             }
         }
-        private async Task LoadLessonsForSubjectAsync(string chapterId) => await LoadContentForChapterAsync(chapterId);
+        private async Task LoadLessonsForChapterAsync(string chapterId) => await LoadContentForChapterAsync(chapterId);
 
         private async Task LoadContentForChapterAsync(string chapterId)
         {
@@ -549,10 +549,8 @@ namespace QuameTec.Desktop.Wpf.ViewModels
                 var stats = await _dashboardApiClient.GetStudentStatsAsync();
                 if (stats is not null)
                 {
-                    var aiQuizzes = SafeText(stats.TotalAiQuizCompleted, "0");
-                    var chapters = SafeText(stats.TotalChaptersCompleted, "0");
-                    ReportAiQuizzesText = aiQuizzes;
-                    ReportChaptersText = chapters;
+                    ReportAiQuizzesText = SafeText(stats.TotalAiQuizCompleted, "0");
+                    ReportChaptersText = SafeText(stats.TotalChaptersCompleted, "0");
                     ReportTopicsText = SafeText(stats.TotalTopicsCompleted, "0");
                     ReportTestsText = SafeText(stats.TotalTestsCompleted, "0");
 

@@ -62,8 +62,7 @@ public sealed partial class ShellViewModel : BaseViewModel
         if (owner != null && !ReferenceEquals(owner, prompt))
             prompt.Owner = owner;
 
-        bool? result = prompt.ShowDialog();
-        if (result != true)
+        if (prompt.ShowDialog() != true)
             return;
 
         bool deletePackages = prompt.DeleteOfflinePackages;
@@ -353,7 +352,7 @@ public sealed partial class ShellViewModel : BaseViewModel
             OfflineStatusMessage = $"Could not reconnect to the paired Master ({availability.Message}) - using local storage instead.";
         }
 
-        // Sources other than ManualLan and PairedLan, or a missing provider, also land here.
+        // Sources other than Lan and PairedLan, or a missing provider, also land here.
         await LoadOfflineLibraryAsync().ConfigureAwait(true);
     }
 

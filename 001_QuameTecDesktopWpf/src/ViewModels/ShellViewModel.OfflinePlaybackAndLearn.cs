@@ -232,8 +232,7 @@ public sealed partial class ShellViewModel : BaseViewModel
 
             // Pass the stream factory too, so a consumer can re-open a fresh
             // decrypting reader per request.
-            var handler = OfflineStreamRequested;
-            handler?.Invoke(this, new OfflineStreamRequest(
+            OfflineStreamRequested?.Invoke(this, new OfflineStreamRequest(
                 playbackStream,
                 openPlaybackStream,
                 _activeContentProvider is not null && ReferenceEquals(_activeContentProvider, _pairedLanContentProvider)));
@@ -339,9 +338,8 @@ public sealed partial class ShellViewModel : BaseViewModel
             lesson.IsSelected = false;
         ReplaceItems(OfflineLessonItems, OfflineLessonItems.ToList());
 
-        var handler = OfflineStreamRequested;
         // A null request tells the view to drop its current stream.
-        handler?.Invoke(this, null);
+        OfflineStreamRequested?.Invoke(this, null);
     }
 
     private void EnterDashboard(AuthResultDto result)

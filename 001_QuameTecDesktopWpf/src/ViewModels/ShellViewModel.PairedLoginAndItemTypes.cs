@@ -9,8 +9,6 @@ using System.Windows;
 using System.Windows.Media;
 using System.Windows.Threading;
 using DrawingColor = System.Drawing.Color;
-using WpfButtonImageSource = System.Windows.Controls.Button;
-using WpfTabControlContentSource = System.Windows.Controls.TabControl;
 using QuameTec.Application.DTOs;
 using QuameTec.Application.Interfaces;
 using QuameTec.Application.Services;

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Forms;
 using System.Windows.Threading;
-using ContextMenuItem = System.Windows.Controls.ContextMenu;
 using QuameTec.Application.Interfaces;
 using QuameTec.Application.DTOs;
 using QuameTec.Application.UseCases;
@@ -604,8 +603,7 @@ public sealed partial class ShellViewModel : BaseViewModel
                 {
                     if (Version.TryParse(settings.MinVersion, out var minVer))
                     {
-                        var raw = Assembly.GetEntryAssembly()?.GetName().Version;
-                        var appVer = raw ?? new Version(1, 0, 0, 0);
+                        var appVer = Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0, 0, 0);
                         if (appVer < minVer)
                         {
                             UpdateRequiredMessage = !string.IsNullOrWhiteSpace(settings.UpdateMessage)
