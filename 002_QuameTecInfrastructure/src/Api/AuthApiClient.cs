@@ -265,8 +265,7 @@ namespace QuameTec.Infrastructure.Api
 
         private static AuthResultDto BuildFailure(Exception ex)
         {
-            var detail = FlattenExceptionMessage(ex);
-            return new AuthResultDto { IsSuccess = false, Message = "Unable to reach the server. Details: " + detail };
+            return new AuthResultDto { IsSuccess = false, Message = "Unable to reach the server. Details: " + FlattenExceptionMessage(ex) };
         }
 
         private static string FlattenExceptionMessage(Exception ex)
@@ -496,8 +495,8 @@ namespace QuameTec.Infrastructure.Api
 
         private static int CompareStandards(LookupItemDto left, LookupItemDto right)
         {
-            var leftNumber = ExtractLeadingNumber(left == null ? null : left.Code, left == null ? null : left.Name);
-            var rightNumber = ExtractLeadingNumber(right == null ? null : right.Code, right == null ? null : right.Name);
+            var leftNumber = ExtractDigitsAsNumber(left == null ? null : left.Code, left == null ? null : left.Name);
+            var rightNumber = ExtractDigitsAsNumber(right == null ? null : right.Code, right == null ? null : right.Name);
             return leftNumber.CompareTo(rightNumber);
         }
 
@@ -505,7 +504,7 @@ namespace QuameTec.Infrastructure.Api
         /// All digits are concatenated, not only leading ones: "Std 10" gives 10, but "10-A2" gives
         /// 102.
         /// </summary>
-        private static int ExtractLeadingNumber(string code, string name)
+        private static int ExtractDigitsAsNumber(string code, string name)
         {
             var candidate = !string.IsNullOrWhiteSpace(code) ? code : (name ?? string.Empty);
             var builder = new StringBuilder();

@@ -197,9 +197,9 @@ namespace QuameTec.Infrastructure.Api
         private static T DeserializeFromObject<T>(object value) where T : class
         {
             JavaScriptSerializer js = new JavaScriptSerializer();
-            string temp = js.Serialize(value);
+            string json = js.Serialize(value);
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(temp)))
+            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 return serializer.ReadObject(stream) as T;
         }
     }

@@ -343,8 +343,7 @@ namespace QuameTec.Infrastructure.Api
         private static Dictionary<string, object> ParseRoot(string json)
         {
             JavaScriptSerializer serializer = new JavaScriptSerializer();
-            object result = serializer.DeserializeObject(json);
-            return result as Dictionary<string, object> ?? new Dictionary<string, object>();
+            return serializer.DeserializeObject(json) as Dictionary<string, object> ?? new Dictionary<string, object>();
         }
 
         /// <summary>
@@ -355,8 +354,8 @@ namespace QuameTec.Infrastructure.Api
         {
             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(T));
             JavaScriptSerializer js = new JavaScriptSerializer();
-            string temp = js.Serialize(value);
-            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(temp)))
+            string json = js.Serialize(value);
+            using (MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(json)))
                 return serializer.ReadObject(stream) as T;
         }
 

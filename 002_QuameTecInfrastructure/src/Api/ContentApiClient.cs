@@ -264,15 +264,15 @@ namespace QuameTec.Infrastructure.Api
         private static int[] ExtractTotals(Dictionary<string, object> data)
         {
             if (data == null) return new[] { 0, 0, 0 };
-            object t;
-            if (!data.TryGetValue("totals", out t)) return new[] { 0, 0, 0 };
-            var tot = t as Dictionary<string, object>;
-            if (tot == null) return new[] { 0, 0, 0 };
+            object totalsValue;
+            if (!data.TryGetValue("totals", out totalsValue)) return new[] { 0, 0, 0 };
+            var totals = totalsValue as Dictionary<string, object>;
+            if (totals == null) return new[] { 0, 0, 0 };
             return new[]
             {
-                ParseRawCount(tot, "total_lessons"),
-                ParseRawCount(tot, "total_exercises"),
-                ParseRawCount(tot, "total_tests")
+                ParseRawCount(totals, "total_lessons"),
+                ParseRawCount(totals, "total_exercises"),
+                ParseRawCount(totals, "total_tests")
             };
         }
 

@@ -870,8 +870,7 @@ namespace QuameTec.Infrastructure.Api
         private static Dictionary<string, object> ParseRoot(string json)
         {
             var serializer = new JavaScriptSerializer();
-            var root = serializer.DeserializeObject(json) as Dictionary<string, object>;
-            return root ?? new Dictionary<string, object>();
+            return serializer.DeserializeObject(json) as Dictionary<string, object> ?? new Dictionary<string, object>();
         }
 
         /// <summary>

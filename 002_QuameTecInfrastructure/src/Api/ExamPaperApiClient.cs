@@ -123,8 +123,7 @@ namespace QuameTec.Infrastructure.Api
             // Uses the default serializer length limit, unlike AiQuizApiClient. Too large a body
             // throws and ends up as an empty list.
             var serializer = new JavaScriptSerializer();
-            var root = serializer.DeserializeObject(json) as Dictionary<string, object>;
-            return root ?? new Dictionary<string, object>();
+            return serializer.DeserializeObject(json) as Dictionary<string, object> ?? new Dictionary<string, object>();
         }
 
         private static T DeserializeFromObject<T>(object value) where T : class

@@ -78,8 +78,7 @@ namespace QuameTec.Infrastructure.Api
             try
             {
                 var jss = new JavaScriptSerializer();
-                string raw = jss.Serialize(value);
-                return Deserialize<T>(raw);
+                return Deserialize<T>(jss.Serialize(value));
             }
             catch { return null; }
         }

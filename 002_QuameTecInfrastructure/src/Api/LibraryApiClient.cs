@@ -46,11 +46,9 @@ namespace QuameTec.Infrastructure.Api
                     {
                         if (!response.IsSuccessStatusCode) return new List<LibraryBookDto>();
                         string json = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
-                        IList<LibraryBookDto> books =
-                            ExtractList(json, "data", "books") ??
+                        return ExtractList(json, "data", "books") ??
                             ExtractList(json, "data") ??
                             new List<LibraryBookDto>();
-                        return books;
                     }
                 }
             }

@@ -72,7 +72,7 @@ namespace QuameTec.Infrastructure.Network
                 using (NetworkStream stream = tcp.GetStream())
                 {
                     var crypto = new BcTlsCrypto(new SecureRandom());
-                    var client = new AcceptAllTlsClient(crypto, host);
+                    var client = new ValidatingTlsClient(crypto, host);
                     var protocol = new TlsClientProtocol(stream);
                     protocol.Connect(client);
 
@@ -300,17 +300,17 @@ namespace QuameTec.Infrastructure.Network
             }
         }
 
-        #region AcceptAllTlsClient (BouncyCastle)
+        #region ValidatingTlsClient (BouncyCastle)
 
         /// <summary>
         /// BouncyCastle TLS 1.2 client that sends the target host name as SNI
         /// and checks the server certificate against the system trust store and host name.
         /// </summary>
-        private sealed class AcceptAllTlsClient : DefaultTlsClient
+        private sealed class ValidatingTlsClient : DefaultTlsClient
         {
             private readonly string _serverName;
 
-            public AcceptAllTlsClient(BcTlsCrypto crypto, string serverName) : base(crypto)
+            public ValidatingTlsClient(BcTlsCrypto crypto, string serverName) : base(crypto)
             {
                 _serverName = serverName;
             }
@@ -334,10 +334,10 @@ namespace QuameTec.Infrastructure.Network
 
             public override TlsAuthentication GetAuthentication()
             {
-                return new AcceptAllAuthentication { ServerName = _serverName };
+                return new ValidatingAuthentication { ServerName = _serverName };
             }
 
-            private sealed class AcceptAllAuthentication : TlsAuthentication
+            private sealed class ValidatingAuthentication : TlsAuthentication
             {
                 internal string ServerName;
 

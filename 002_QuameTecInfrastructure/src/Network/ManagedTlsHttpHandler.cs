@@ -6,6 +6,7 @@ using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using Org.BouncyCastle.Asn1.X509;
 using Org.BouncyCastle.Security;
 using Org.BouncyCastle.Tls;
 using Org.BouncyCastle.Tls.Crypto.Impl.BC;
@@ -50,7 +51,7 @@ namespace QuameTec.Infrastructure.Network
                 using (NetworkStream ns = tcp.GetStream())
                 {
                     var crypto = new BcTlsCrypto(new SecureRandom());
-                    var client = new AcceptAllTlsClient(crypto, host);
+                    var client = new ValidatingTlsClient(crypto, host);
                     var protocol = new TlsClientProtocol(ns);
                     protocol.Connect(client);
 
@@ -272,11 +273,11 @@ namespace QuameTec.Infrastructure.Network
             }
         }
 
-        private sealed class AcceptAllTlsClient : DefaultTlsClient
+        private sealed class ValidatingTlsClient : DefaultTlsClient
         {
             private readonly string _serverName;
 
-            public AcceptAllTlsClient(BcTlsCrypto crypto, string serverName)
+            public ValidatingTlsClient(BcTlsCrypto crypto, string serverName)
                 : base(crypto)
             {
                 _serverName = serverName;
@@ -292,7 +293,7 @@ namespace QuameTec.Infrastructure.Network
                 var extensions = base.GetClientExtensions() ?? new System.Collections.Generic.Dictionary<int, byte[]>();
                 var serverNames = new System.Collections.Generic.List<ServerName>
                 {
-                    new ServerName((short)0, Encoding.ASCII.GetBytes(_serverName))
+                    new ServerName(NameType.host_name, Encoding.ASCII.GetBytes(_serverName))
                 };
                 TlsExtensionsUtilities.AddServerNameExtensionClient(extensions, serverNames);
                 return extensions;
@@ -300,10 +301,10 @@ namespace QuameTec.Infrastructure.Network
 
             public override TlsAuthentication GetAuthentication()
             {
-                return new AcceptAllAuthentication { ServerName = _serverName };
+                return new ValidatingAuthentication { ServerName = _serverName };
             }
 
-            private sealed class AcceptAllAuthentication : TlsAuthentication
+            private sealed class ValidatingAuthentication : TlsAuthentication
             {
                 internal string ServerName;
 
@@ -340,9 +341,9 @@ namespace QuameTec.Infrastructure.Network
                     {
                         int type = Convert.ToInt32(entry[0]);
                         string name = entry[1] as string;
-                        if (name == null || (type != 2 && type != 7)) continue;
+                        if (name == null || (type != GeneralName.DnsName && type != GeneralName.IPAddress)) continue;
                         if (string.Equals(name, host, StringComparison.OrdinalIgnoreCase)) return true;
-                        if (type == 2 && name.StartsWith("*.", StringComparison.Ordinal))
+                        if (type == GeneralName.DnsName && name.StartsWith("*.", StringComparison.Ordinal))
                         {
                             int dot = host.IndexOf('.');
                             if (dot > 0 && string.Equals(name.Substring(1), host.Substring(dot), StringComparison.OrdinalIgnoreCase))

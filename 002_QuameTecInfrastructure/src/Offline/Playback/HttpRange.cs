@@ -86,10 +86,9 @@ namespace QuameTec.Infrastructure.Offline.Playback
 
         private static bool TryParse(string text, out long value)
         {
-            var t = text;
             // NumberStyles.None rejects signs, spaces and separators, so only plain digits parse,
             // and values beyond long's range fail too.
-            return long.TryParse(t, NumberStyles.None, CultureInfo.InvariantCulture, out value);
+            return long.TryParse(text, NumberStyles.None, CultureInfo.InvariantCulture, out value);
         }
     }
 }

@@ -509,7 +509,7 @@ namespace QuameTec.Infrastructure.Offline.Providers
 
         private static string BuildUrl(PairingConfigurationDto config, string route, string query)
         {
-            int port = config.Port > 0 ? config.Port : 51823;
+            int port = config.Port > 0 ? config.Port : PairingRoutes.DefaultPort;
             string url = string.Format(CultureInfo.InvariantCulture,
                 "http://{0}:{1}/quametec/{2}", config.MasterIpAddress, port, route);
             return string.IsNullOrEmpty(query) ? url : url + "?" + query;

@@ -20,8 +20,7 @@ namespace QuameTec.Infrastructure.Offline.Storage
         /// </summary>
         public OfflineStorageLocationDto GetCurrentLocation()
         {
-            var current = OfflineStoragePaths.BaseRoot();
-            return ProbeWritability(current);
+            return ProbeWritability(OfflineStoragePaths.BaseRoot());
         }
 
         public OfflineStorageLocationDto SetLocation(string folderPath)

@@ -422,12 +422,12 @@ namespace QuameTec.Infrastructure.Offline.Usage
             double contentWidth,
             double left,
             double y,
-            string l1, string v1,
-            string l2, string v2,
-            string l3, string v3,
-            string l4, string v4,
-            string l5, string v5,
-            string l6, string v6)
+            string label1, string value1,
+            string label2, string value2,
+            string label3, string value3,
+            string label4, string value4,
+            string label5, string value5,
+            string label6, string value6)
         {
             // Four equal columns; labels sit in even columns and values in odd ones.
             double cellWidth = contentWidth / 4.0;
@@ -435,9 +435,9 @@ namespace QuameTec.Infrastructure.Offline.Usage
             double rowHeight = LineHeight * 1.5;
 
             string[][] pairsRows = new[] {
-                new[] { l1, v1, l2, v2 },
-                new[] { l3, v3, l4, v4 },
-                new[] { l5, v5, l6, v6 }
+                new[] { label1, value1, label2, value2 },
+                new[] { label3, value3, label4, value4 },
+                new[] { label5, value5, label6, value6 }
             };
 
             foreach (var pairs in pairsRows)
@@ -486,10 +486,10 @@ namespace QuameTec.Infrastructure.Offline.Usage
             {
                 // Cell width comes from the column fraction, e.g. 0.32 of a 515 pt content width
                 // is about 164.8 pt.
-                double w = totalWidth * columnWidthFractions[i];
-                double innerWidth = w - CellPadding * 2;
+                double cellWidth = totalWidth * columnWidthFractions[i];
+                double innerWidth = cellWidth - CellPadding * 2;
 
-                gfx.DrawRectangle(new XPen(BorderColor), cellLeft, y, w, rowHeight);
+                gfx.DrawRectangle(new XPen(BorderColor), cellLeft, y, cellWidth, rowHeight);
 
                 // Only the Content column of data rows is left-aligned; header cells and every
                 // other column are centred.
@@ -502,7 +502,7 @@ namespace QuameTec.Infrastructure.Offline.Usage
                     {
                         // The image is already cropped to innerWidth, so placing it at the padding
                         // keeps it inside the border.
-                        double drawX = leftAlign ? cellLeft + CellPadding : cellLeft + (w - imgW) / 2;
+                        double drawX = leftAlign ? cellLeft + CellPadding : cellLeft + (cellWidth - imgW) / 2;
                         gfx.DrawImage(img, drawX, y + (rowHeight - imgH) / 2, imgW, imgH);
                     }
                 }
@@ -514,17 +514,17 @@ namespace QuameTec.Infrastructure.Offline.Usage
                     if (leftAlign)
                     {
                         gfx.DrawString(clipped, font, XBrushes.Black,
-                            new XRect(cellLeft + CellPadding, y, w - CellPadding, rowHeight),
+                            new XRect(cellLeft + CellPadding, y, cellWidth - CellPadding, rowHeight),
                             XStringFormats.CenterLeft);
                     }
                     else
                     {
                         gfx.DrawString(clipped, font, XBrushes.Black,
-                            new XRect(cellLeft, y, w, rowHeight),
+                            new XRect(cellLeft, y, cellWidth, rowHeight),
                             XStringFormats.Center);
                     }
                 }
-                cellLeft += w;
+                cellLeft += cellWidth;
             }
             return y + rowHeight;
         }

@@ -80,11 +80,11 @@ namespace QuameTec.Infrastructure.Offline.UsbImport
 
                 DateTime unixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
                 // Sub-millisecond precision is truncated by the cast to long.
-                long ms = (long)(utc.ToUniversalTime() - unixEpoch).TotalMilliseconds;
+                long unixMilliseconds = (long)(utc.ToUniversalTime() - unixEpoch).TotalMilliseconds;
                 // The replacement drops the original whitespace around the colon, which is
                 // harmless because only the in-memory copy changes.
                 return "\"PackagedAtUtc\":\"/Date("
-                    + ms.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                    + unixMilliseconds.ToString(System.Globalization.CultureInfo.InvariantCulture)
                     + ")/\"";
             });
         }
